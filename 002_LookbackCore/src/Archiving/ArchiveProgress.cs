@@ -1,0 +1,17 @@
+namespace Lookback.Core.Archiving;
+
+/// <summary>
+/// Progress for one block of one folder. The counts are cumulative for the run, and Partial marks a
+/// block whose commit saved only part of its messages.
+/// </summary>
+public sealed record ArchiveProgress(
+    string Folder,
+    int BlockIndex,
+    int BlocksTotal,
+    int ProcessedInFolder,
+    int TotalInFolder,
+    int Copied,
+    int Deleted,
+    int Failed,
+    // NA-16: o commit deste bloco só gravou o que havia — o arquivo ficou atrás do servidor.
+    bool Partial = false);

@@ -1,0 +1,37 @@
+namespace Lookback.Core;
+
+/// <summary>Parameters for <see cref="SearchService.Search"/>.</summary>
+public sealed record SearchCriteria
+{
+    /// <summary>
+    /// FTS5 query string (e.g. <c>project AND NOT draft</c> or <c>"weekly report"</c>). Optional.
+    /// </summary>
+    public string? Text { get; init; }
+
+    /// <summary>Substring match against the sender address.</summary>
+    public string? From { get; init; }
+
+    /// <summary>Substring match against the subject.</summary>
+    public string? Subject { get; init; }
+
+    /// <summary>Substring match against the folder path.</summary>
+    public string? Folder { get; init; }
+
+    /// <summary>Only messages on or after this date/time.</summary>
+    public DateTimeOffset? Since { get; init; }
+
+    /// <summary>Only messages on or before this date/time.</summary>
+    public DateTimeOffset? Until { get; init; }
+
+    /// <summary>When set, restrict to messages with (or without) attachments.</summary>
+    public bool? HasAttachments { get; init; }
+
+    /// <summary>Visibility of soft-deleted messages. Default: <see cref="DeletedFilter.Hide"/>.</summary>
+    public DeletedFilter Deleted { get; init; } = DeletedFilter.Hide;
+
+    /// <summary>Pagination offset.</summary>
+    public int Skip { get; init; }
+
+    /// <summary>Page size. Default 200.</summary>
+    public int Take { get; init; } = 200;
+}

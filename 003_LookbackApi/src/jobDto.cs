@@ -1,0 +1,20 @@
+namespace Lookback.Api;
+
+/// <summary>
+/// Positional record, so equality compares every field by value. FinishedAt stays null until the
+/// job ends; Result is untyped.
+/// </summary>
+public sealed record JobDto(
+    string Id,
+    string AccountId,
+    string Kind, // scan | clean | restore | account
+    string State, // queued | running | done | failed | stopped
+    DateTimeOffset StartedAt,
+    DateTimeOffset? FinishedAt,
+    JobProgressDto Progress,
+    object? Result,
+    string? Error,
+    // Friendly labels (populated for account-run jobs)
+    string? AccountName,
+    string? ArchiveName
+);
