@@ -4,7 +4,8 @@ namespace Lookback.Core;
 public sealed record SearchCriteria
 {
     /// <summary>
-    /// FTS5 query string (e.g. <c>project AND NOT draft</c> or <c>"weekly report"</c>). Optional.
+    /// Words to find in the full-text index (subject, sender, recipients, body, attachment names):
+    /// every word must match, and the last one also as a prefix (e.g. <c>fatura mens</c>). Optional.
     /// </summary>
     public string? Text { get; init; }
 
@@ -26,8 +27,8 @@ public sealed record SearchCriteria
     /// <summary>When set, restrict to messages with (or without) attachments.</summary>
     public bool? HasAttachments { get; init; }
 
-    /// <summary>Visibility of soft-deleted messages. Default: <see cref="DeletedFilter.Hide"/>.</summary>
-    public DeletedFilter Deleted { get; init; } = DeletedFilter.Hide;
+    /// <summary>Visibility of soft-deleted messages. Default: <see cref="DeletedFilter.Exclude"/>.</summary>
+    public DeletedFilter Deleted { get; init; } = DeletedFilter.Exclude;
 
     /// <summary>Pagination offset.</summary>
     public int Skip { get; init; }

@@ -8,6 +8,7 @@ using Lookback.Core.Export;
 using Lookback.Core.Mail;
 using Lookback.Core.Online;
 using Lookback.Core.Restore;
+using Lookback.Core.Search;
 using Lookback.Core.Storage;
 
 /// <summary>

@@ -1,8 +1,9 @@
 namespace Lookback.Core.Archiving;
 
 /// <summary>
-/// Progress for one block of one folder. The counts are cumulative for the run, and Partial marks a
-/// block whose commit saved only part of its messages.
+/// Progress for one block of one folder. The counts are cumulative for the run, Partial marks a
+/// block whose commit saved only part of its messages, and Working is true while the block is still
+/// being copied (false once it is done).
 /// </summary>
 public sealed record ArchiveProgress(
     string Folder,
@@ -14,4 +15,5 @@ public sealed record ArchiveProgress(
     int Deleted,
     int Failed,
     // NA-16: o commit deste bloco só gravou o que havia — o arquivo ficou atrás do servidor.
-    bool Partial = false);
+    bool Partial = false,
+    bool Working = false);

@@ -261,7 +261,7 @@ public sealed class ConfigStore : IDisposable
     }
 
     /// <summary>Estado da última sincronização e o texto que a página Contas mostra.</summary>
-    public void RecordAccountStatus(string id, string status, string text, DateTimeOffset? syncedAt = null) =>
+    public void RecordAccountStatus(string id, string status, string? text = null, DateTimeOffset? syncedAt = null) =>
         // last_sync_at só muda quando vem uma data; sem ela fica a anterior.
         _db.Exec("""
             UPDATE accounts SET status=@s, status_text=@t,
@@ -332,8 +332,9 @@ public sealed class ConfigStore : IDisposable
     }
 
     /// <summary>
-    /// Já existe um registo para este ficheiro? O teste compara o caminho normalizado e sem
-    /// distinguir maiúsculas — no Windows o mesmo ficheiro pode ser designado de várias formas.
+    /// Já existe um registo para este ficheiro? O teste compara o caminho normalizado, sem distinguir
+    /// maiúsculas no Windows e no macOS (lá o mesmo ficheiro pode ser designado de várias formas);
+    /// no Linux as maiúsculas contam.
     /// </summary>
     public ArchiveConfig? FindArchiveByPath(string path)
     {
@@ -341,7 +342,8 @@ public sealed class ConfigStore : IDisposable
         // Every row is read and normalised in memory, because the stored paths may be written in
         // different forms. The cost grows with the number of archives.
         return _db.Query(ArchiveSelect, ReadArchive)
-            .FirstOrDefault(a => string.Equals(SafeFullPath(a.Path), full, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(a => string.Equals(SafeFullPath(a.Path), full,
+                OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

@@ -15,3 +15,9 @@ public interface IM365Auth
     Task<M365Token> AcquireTokenAsync(
         string clientId, string username, string cacheBlob, CancellationToken ct);
 }
+
+/// <summary>O código que o utilizador introduz na página de verificação, e o texto a mostrar-lhe.</summary>
+public sealed record DeviceCodeInfo(string UserCode, string VerificationUrl, string Message);
+
+/// <summary>Fim do início de sessão: a conta e a cache de tokens (Base64) a guardar no cofre.</summary>
+public sealed record M365SignInResult(string Username, string CacheBlob);

@@ -7,7 +7,7 @@ namespace Lookback.Core.Storage;
 /// Single-file archive on SQLite. The row in messages, its Zstd blob in message_blobs and its FTS5
 /// entry share one id, and every write path keeps the three in step inside one transaction.
 /// </summary>
-public sealed class ArchiveStore : IArchiveStore
+public sealed class ArchiveStore : IArchiveStore, IDisposable
 {
     public const int SchemaVersion = 2;
 
@@ -565,7 +565,7 @@ public sealed class ArchiveStore : IArchiveStore
             ps.Add(("@folder", c.Folder!.Trim()));
         }
         if (c.Since != null) { clauses.Add("m.internal_date >= @since"); ps.Add(("@since", c.Since.Value.ToUnixTimeSeconds())); }
-        if (c.Until != null) { clauses.Add("m.internal_date < @until"); ps.Add(("@until", c.Until.Value.ToUnixTimeSeconds())); }
+        if (c.Until != null) { clauses.Add("m.internal_date <= @until"); ps.Add(("@until", c.Until.Value.ToUnixTimeSeconds())); }
         if (c.HasAttachments != null) { clauses.Add("m.has_attachments = @att"); ps.Add(("@att", c.HasAttachments.Value ? 1L : 0L)); }
         // Soft-deleted filter: padrão é excluir o lixo (`Exclude`); `Only` mostra só o lixo e os
         // demais valores não filtram.
