@@ -140,6 +140,10 @@ public sealed class ApiException : Exception
     /// for a conflicting state.
     /// </summary>
     public int Status { get; }
+
+    /// <summary>What the response carries: the message, as <see cref="ErrorBody"/>.</summary>
+    public ErrorBody Body => new(Message);
+
     public ApiException(int status, string message) : base(message) => Status = status;
 }
 

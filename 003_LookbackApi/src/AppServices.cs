@@ -152,12 +152,12 @@ public sealed class AppServices : IDisposable
 
     /// <summary>Opens the account's current archive (creates it when asked). Caller disposes.</summary>
     public ArchiveStore OpenStore(AccountConfig account, bool create = false, bool checkpointOnDispose = false) =>
-        ArchiveStore.Open(account.ArchivePath, create: create, compressionLevel: 9,
+        ArchiveStore.Open(account.ArchivePath, create: create, zstdLevel: 9,
             accountName: account.Name, checkpointOnDispose: checkpointOnDispose);
 
     public ArchiveStore OpenStore(AccountConfig account, ArchiveConfig archive, bool create = false,
         bool checkpointOnDispose = false) =>
-        ArchiveStore.Open(archive.Path, create: create, compressionLevel: 9,
+        ArchiveStore.Open(archive.Path, create: create, zstdLevel: 9,
             accountName: account.Name, checkpointOnDispose: checkpointOnDispose);
 
     /// <summary>All of an account's archives, opened (or just the one asked for). Caller disposes.</summary>
@@ -198,7 +198,7 @@ public sealed class AppServices : IDisposable
         Path.Combine(dataDir, "archives", Endpoints.SafeFileName(accountName) + " - " + Endpoints.SafeFileName(archiveName) + ".arquivo.db");
 
     /// <summary>Registers a new archive for an account and (by default) switches the account to it.</summary>
-    public ArchiveConfig CreateArchive(AccountConfig account, string name, string? path, bool makeCurrent)
+    public ArchiveConfig CreateArchive(AccountConfig account, string name, string? path = null, bool makeCurrent = true)
     {
         // A null name is treated as empty. The 80-character limit is checked after trimming.
         var clean = (name ?? string.Empty).Trim();
@@ -238,7 +238,7 @@ public sealed class AppServices : IDisposable
         // where they can still fix it, instead of on the next sync.
         try
         {
-            using var store = ArchiveStore.Open(full, create: true, compressionLevel: 9, accountName: account.Name);
+            using var store = ArchiveStore.Open(full, create: true, zstdLevel: 9, accountName: account.Name);
         }
         catch
         {
@@ -402,7 +402,7 @@ public sealed class AppServices : IDisposable
         }
 
         return new ArchiveInfoDto(a.Id, a.AccountId, a.Name, a.Path, a.Current, exists, bytes, messages, oldest, newest, folders,
-            IndexIncomplete: indexIncomplete, Trashed: trashed, RawBytes: rawBytes);
+            IndexStale: indexIncomplete, DeletedMessages: trashed, RawBytes: rawBytes);
     }
 
     public AccountDto ToDto(AccountConfig account)

@@ -39,7 +39,7 @@ internal static class Backups
             t.Keep, t.Schedule, t.RunHour, t.RunDay, t.Enabled,
             t.LastRunAt is { } r ? DateTimeOffset.FromUnixTimeSeconds(r) : null,
             t.LastStatus, t.LastSummary, due,
-            set.Share, set.AccountLabel, SignedIn: IsCloud(t.Kind) && s.Secrets.Get(OAuthKey(t.Id)) is not null,
+            set.Share, set.AccountLabel, Connected: IsCloud(t.Kind) && s.Secrets.Get(OAuthKey(t.Id)) is not null,
             t.IncludeSettings, t.IncludeOnlineCache, t.RequireBeforeDelete, status.Status, status.StatusNote);
     }
 
@@ -372,7 +372,7 @@ internal static class Backups
                 // The store is opened without creating a missing one. Any failure to open it or
                 // read its fingerprint lists the archive as "changed" with 0 bytes, so a file that
                 // can't be checked is never shown as safe to skip.
-                using var store = s.OpenStore(account, archive, createMissing: false, readOnly: false);
+                using var store = s.OpenStore(account, archive, create: false, checkpointOnDispose: false);
                 fp = store.Fingerprint();
                 bytes = new FileInfo(archive.Path).Length;
             }

@@ -99,14 +99,15 @@ public static class LookbackServer
             }
             catch (ApiException ex)
             {
-                // ApiException carries its own status and body. Everything else becomes a 500 with
-                // a friendly message.
+                // ApiException carries its own status and body. Everything else gets the status
+                // ErrorMessages.StatusFor picks (502 server/TLS, 504 timeout, else 500) with a
+                // friendly message.
                 ctx.Response.StatusCode = ex.Status;
                 await ctx.Response.WriteAsJsonAsync(ex.Body);
             }
             catch (Exception ex)
             {
-                ctx.Response.StatusCode = 500;
+                ctx.Response.StatusCode = ErrorMessages.StatusFor(ex);
                 await ctx.Response.WriteAsJsonAsync(new ErrorBody(ErrorMessages.Friendly(ex)));
             }
         });

@@ -308,9 +308,9 @@ internal static class TaskRunners
     private static async Task RunEngineAsync(AppServices s, AccountConfig acc, ArchiveConfig target,
         IMailServer server, ArchiveJob ajob, Job job, ArchiveReport report, CancellationToken ct)
     {
-        // Archive runs open the store with change protection on, unlike the read-only opens used
-        // for planning, verifying and exporting.
-        var store = s.OpenStore(acc, target, protectChanges: true, markProtected: true);
+        // Archive runs checkpoint the store when it closes, unlike the opens used for planning,
+        // verifying and exporting.
+        var store = s.OpenStore(acc, target, create: false, checkpointOnDispose: true);
         try
         {
             var progress = new InlineProgress<ArchiveProgress>(p =>

@@ -26,7 +26,7 @@ internal sealed class UpdateStateFile
     public UpdateStateFile(string path) => _path = path;
 
     /// <summary>The channel the installer is to watch; any other value reads as stable.</summary>
-    public string Channel => Read()["canal"]?.GetValue<string>() == "teste"
+    public string Channel => Text("canal") == "teste"
                                  ? "teste"
                                  : "estavel";
 
@@ -40,7 +40,7 @@ internal sealed class UpdateStateFile
         {
             // A missing key, a non-string value or a relative address all fail TryCreate and read
             // as null; http is let through only for loopback hosts.
-            if (!Uri.TryCreate(Read()["feed"]?.GetValue<string>(), UriKind.Absolute, out var result)
+            if (!Uri.TryCreate(Text("feed"), UriKind.Absolute, out var result)
                 || (result.Scheme != Uri.UriSchemeHttps && !result.IsLoopback))
             {
                 return null;
@@ -108,6 +108,10 @@ internal sealed class UpdateStateFile
             }
         }
     }
+
+    /// <summary>A text value of the state; missing, or any other kind of value, reads as null.</summary>
+    private string? Text(string key) =>
+        Read()[key] is JsonValue v && v.TryGetValue<string>(out var text) ? text : null;
 
     private JsonObject Read()
     {

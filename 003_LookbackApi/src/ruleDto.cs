@@ -14,7 +14,7 @@ public sealed record RuleDto(
     bool DeleteAfterVerify,
     bool SkipFlagged,
     bool Enabled,
-    string Schedule, // "daily" | "weekly" | "monthly" | "off"
+    string Schedule, // "manual" | "diario" | "semanal" | "mensal"
     int RunHour,
     int RunDay,
     DateTimeOffset? LastRunAt,
@@ -22,6 +22,6 @@ public sealed record RuleDto(
     string? LastSummary,
     DateTimeOffset? NextRunAt,
     bool IncludeSubfolders,
-    string ArchiveMode, // local | backup | both
+    string ArchiveMode, // "current" | the id of one of the account's archives
     bool ConfirmBeforeDelete
 );
