@@ -27,13 +27,14 @@ need_pkgs() {
   [ $rc -eq 0 ] || die "could not install: ${missing[*]}"
 }
 
-# need_user NAME HOME : a system user with no login shell; HOME is (re)set on every start.
+# need_user NAME HOME : a system user with no login shell. HOME stays the same across runs (the servers'
+# configs name this run's folders themselves), so a run never has to change a user another run may be using.
 need_user() {
   if ! id -u "$1" >/dev/null 2>&1; then
     useradd --system --user-group --no-create-home --shell /usr/sbin/nologin --home-dir "$2" "$1" ||
       die "could not create user $1"
   elif [ "$(getent passwd "$1" | cut -d: -f6)" != "$2" ]; then
-    usermod --home "$2" "$1" || die "could not set the home of $1"
+    usermod --home "$2" "$1" >/dev/null 2>&1 || true
   fi
 }
 
