@@ -62,8 +62,9 @@ public sealed class Db : IDisposable
     public void Commit()
     {
         var tx = _tx ?? throw new InvalidOperationException("Não há transação aberta.");
-        _tx = null;
+        // Um COMMIT recusado deixa a transação aberta: fica em _tx para o Rollback que se segue.
         tx.Commit();
+        _tx = null;
         tx.Dispose();
     }
 
