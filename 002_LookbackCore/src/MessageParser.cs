@@ -36,7 +36,8 @@ public static class MessageParser
             FromName: from?.Name ?? "",
             To: message.To.ToString(),
             Cc: message.Cc.ToString(),
-            SentDate: message.Headers.Contains(HeaderId.Date) ? message.Date : null,
+            // Sem Date, ou com um Date ilegível, o MimeKit dá MinValue: fica sem data de envio.
+            SentDate: message.Date != DateTimeOffset.MinValue ? message.Date : null,
             BodyText: body,
             HasAttachments: names.Count > 0,
             AttachmentNames: string.Join(" ", names.Where(n => n.Length > 0)),

@@ -68,6 +68,17 @@ public sealed class ArchiveStoreTests : IDisposable
     }
 
     [Fact]
+    public void A_message_without_headers_is_stored_with_empty_fields()
+    {
+        using var s = ArchiveStore.Open(_tmp["a.lookback"]);
+        var raw = "Date: ontem\r\n\r\nsó corpo"u8.ToArray();
+        var id = s.AddBatch([new NewMessage("INBOX", null, 1, 1, raw, Hashing.Sha256Hex(raw), March1, "")])[0];
+        var row = s.GetMessage(id)!;
+        Assert.Equal(("", "", null, null), (row.Subject, row.FromAddress, row.SentDate, row.MessageId));
+        Assert.Single(s.Search(new() { Text = "corpo" }));
+    }
+
+    [Fact]
     public void Open_without_create_refuses_a_missing_file()
     {
         Assert.Throws<SqliteException>(() => ArchiveStore.Open(_tmp["falta.lookback"], create: false));
