@@ -119,7 +119,7 @@ internal static partial class Endpoints
         store is not SystemSecretStore ? store.GetType().Name
         : OperatingSystem.IsWindows() ? "Windows (DPAPI)"
         : OperatingSystem.IsMacOS() ? "Porta-chaves do macOS"
-        : "Chaveiro do sistema (libsecret)";
+        : "Chaveiro do sistema (libsecret) ou, sem ele, ficheiros só legíveis pelo utilizador";
 
     // ------------------------------------------------------------------ início de sessão (Microsoft, Google)
 
