@@ -125,9 +125,9 @@ public static class Identity
             {
                 token_type = "Bearer",
                 scope = string.Join(' ', resource),
-                expires_in = 3599,
-                ext_expires_in = 3599,
-                access_token = tokens.Issue("ms-at", user, clientId, string.Join(' ', resource), TimeSpan.FromHours(1)),
+                expires_in = opt.TokenSeconds,
+                ext_expires_in = opt.TokenSeconds,
+                access_token = tokens.Issue("ms-at", user, clientId, string.Join(' ', resource), TimeSpan.FromSeconds(opt.TokenSeconds)),
                 refresh_token = tokens.Issue("ms-rt", user, clientId, string.Join(' ', scopes), TimeSpan.FromDays(90)),
                 id_token = idToken,
                 client_info = clientInfo,
@@ -173,8 +173,8 @@ public static class Identity
                 flows.Remove(f);
                 return Results.Json(new
                 {
-                    access_token = tokens.Issue("g-at", f.ApprovedUser, clientId, f.Scope, TimeSpan.FromHours(1)),
-                    expires_in = 3599,
+                    access_token = tokens.Issue("g-at", f.ApprovedUser, clientId, f.Scope, TimeSpan.FromSeconds(opt.TokenSeconds)),
+                    expires_in = opt.TokenSeconds,
                     refresh_token = tokens.Issue("g-rt", f.ApprovedUser, clientId, f.Scope, TimeSpan.FromDays(180)),
                     scope = f.Scope,
                     token_type = "Bearer",
@@ -187,8 +187,8 @@ public static class Identity
                     return Results.Json(new { error = "invalid_grant", error_description = "Token has been expired or revoked." }, statusCode: 400);
                 return Results.Json(new
                 {
-                    access_token = tokens.Issue("g-at", rt.User, clientId, rt.Scope, TimeSpan.FromHours(1)),
-                    expires_in = 3599,
+                    access_token = tokens.Issue("g-at", rt.User, clientId, rt.Scope, TimeSpan.FromSeconds(opt.TokenSeconds)),
+                    expires_in = opt.TokenSeconds,
                     scope = rt.Scope,
                     token_type = "Bearer",
                 });

@@ -12,6 +12,7 @@
 // Sign-ins use the device-code flow: a device code is approved when its verification URL
 // (http://127.0.0.1:18081/device?code=USERCODE, optional &user=NAME) is opened. Files go under --data.
 // --crl serves the test CA's CRL at /ca.crl (the certificate names it), for clients that check revocation.
+// --token-seconds sets the access tokens' lifetime (default 3599).
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
@@ -54,6 +55,11 @@ namespace CloudStandIn
         public string User = "utilizador@lookback.test";
         /// <summary>The test CA's CRL (DER), served at /ca.crl for clients that check revocation.</summary>
         public string? Crl;
+        /// <summary>
+        /// Lifetime of access tokens. Under 300 s MSAL counts a token as expiring at once, so every silent
+        /// call renews it with the refresh token (cloud.start uses 240 so tests see real silent refreshes).
+        /// </summary>
+        public int TokenSeconds = 3599;
 
         public string DevicePage => $"http://127.0.0.1:{HttpPort}/device";
 
@@ -73,6 +79,7 @@ namespace CloudStandIn
                     case "--key": o.Key = v; break;
                     case "--user": o.User = v; break;
                     case "--crl": o.Crl = v; break;
+                    case "--token-seconds": o.TokenSeconds = int.Parse(v); break;
                     default: throw new ArgumentException("unknown option " + args[i]);
                 }
             }
