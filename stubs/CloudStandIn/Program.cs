@@ -11,7 +11,7 @@
 //   --http-port  (18081)  plain HTTP: the device sign-in page (/device) and the token check (/oauth2/introspect).
 // Sign-ins use the device-code flow: a device code is approved when its verification URL
 // (http://127.0.0.1:18081/device?code=USERCODE, optional &user=NAME) is opened. Files go under --data.
-// --crl serves the test CA's CRL at /ca.crl (the certificate names it), for clients that check revocation.
+// --crl serves the test CA's CRL at /crl/NAME.crl (the certificate names it), for clients that check revocation.
 // --token-seconds sets the access tokens' lifetime (default 3599).
 using System.Net;
 using System.Net.Sockets;
@@ -37,7 +37,7 @@ var app = builder.Build();
 Identity.Map(app, opt, tokens, flows);
 GraphDrive.Map(app, opt, tokens);
 GoogleDrive.Map(app, opt, tokens, flows);
-app.MapGet("/ca.crl", () => opt.Crl is null ? Results.NotFound() : Results.File(Path.GetFullPath(opt.Crl), "application/pkix-crl"));
+app.MapGet("/crl/{name}", () => opt.Crl is null ? Results.NotFound() : Results.File(Path.GetFullPath(opt.Crl), "application/pkix-crl"));
 
 var proxy = new ConnectProxy(opt.ProxyPort, opt.TlsPort);
 _ = proxy.RunAsync(app.Lifetime.ApplicationStopping);
@@ -53,7 +53,7 @@ namespace CloudStandIn
         public string Cert = "server.crt", Key = "server.key";
         /// <summary>Who signs in when the device page is opened without &amp;user=.</summary>
         public string User = "utilizador@lookback.test";
-        /// <summary>The test CA's CRL (DER), served at /ca.crl for clients that check revocation.</summary>
+        /// <summary>The test CA's CRL (DER), served at /crl/NAME.crl for clients that check revocation.</summary>
         public string? Crl;
         /// <summary>
         /// Lifetime of access tokens. Under 300 s MSAL counts a token as expiring at once, so every silent
