@@ -48,13 +48,13 @@ public sealed class ImapMailServer : IMailServer
         foreach (var ns in _client.PersonalNamespaces)
             foreach (var f in await _client.GetFoldersAsync(ns, StatusItems.None, false, ct))
             {
-                if (f.Attributes.HasFlag(FolderAttributes.NonExistent)) continue;
                 // No Gmail as pastas \All, \Important e \Flagged só repetem mensagens de outras pastas.
                 bool duplicate = _gmailMode &&
                     (f.Attributes & (FolderAttributes.All | FolderAttributes.Important | FolderAttributes.Flagged)) != 0;
                 result.Add(new MailFolderInfo(f.FullName,
                     f.DirectorySeparator == '\0' ? "" : f.DirectorySeparator.ToString(),
-                    !f.Attributes.HasFlag(FolderAttributes.NoSelect), duplicate));
+                    // Um nível intermédio que não existe (LIST-EXTENDED \NonExistent) também não se seleciona.
+                    (f.Attributes & (FolderAttributes.NoSelect | FolderAttributes.NonExistent)) == 0, duplicate));
             }
         return result;
     }

@@ -10,16 +10,31 @@ public class ImapMailServerTests
     [Fact]
     public async Task Connects_creates_nested_folder_and_lists_all_folders()
     {
-        await using var s = await ConnectAsync(NewUser());
+        var o = NewUser();
+        await using var s = await ConnectAsync(o);
         await s.EnsureFolderAsync("Projetos/2020/Q1", "/", default);
         await s.EnsureFolderAsync("Projetos/2020/Q1", "/", default); // already there: nothing to do
+        await CreateBareAsync(o, "Arquivo/2019"); // leaves "Arquivo" as a level that cannot be selected
 
         var folders = await s.ListFoldersAsync(default);
         Assert.True(s.SupportsSafeDelete);
-        Assert.Equal(new[] { "Drafts", "INBOX", "Projetos", "Projetos/2020", "Projetos/2020/Q1", "Sent", "Trash" },
+        Assert.Equal(new[] { "Arquivo", "Arquivo/2019", "Drafts", "INBOX", "Projetos", "Projetos/2020", "Projetos/2020/Q1", "Sent", "Trash" },
             folders.Select(f => f.Path).Order(StringComparer.Ordinal));
         Assert.All(folders, f => Assert.Equal("/", f.Delimiter));
         Assert.All(folders, f => Assert.False(f.Duplicate));
+        Assert.Equal(new[] { "Arquivo" }, folders.Where(f => !f.Selectable).Select(f => f.Path));
+    }
+
+    /// <summary>A plain CREATE of a nested name, which MailKit does not send.</summary>
+    private static async Task CreateBareAsync(ImapOptions o, string path)
+    {
+        using var tcp = new System.Net.Sockets.TcpClient();
+        await tcp.ConnectAsync(o.Host, o.Port);
+        var stream = tcp.GetStream();
+        await stream.WriteAsync(System.Text.Encoding.ASCII.GetBytes(
+            $"a LOGIN {o.Username} {o.Password}\r\nb CREATE \"{path}\"\r\nc LOGOUT\r\n"));
+        var reply = await new StreamReader(stream).ReadToEndAsync();
+        Assert.Contains("b OK", reply);
     }
 
     [Fact]
