@@ -117,7 +117,8 @@ public sealed class ImapMailServer : IMailServer
     public async Task<TrashOutcome> TrashAsync(
         string folderPath, IReadOnlyList<uint> uids, bool permanent, CancellationToken ct)
     {
-        var trash = !permanent && (_client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0
+        // No Gmail apagar numa pasta só tira a etiqueta: para apagar de vez passa-se pela Lixeira.
+        var trash = (!permanent || _gmailMode) && (_client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0
             ? _client.GetFolder(SpecialFolder.Trash) : null;
         if (trash is null || string.Equals(trash.FullName, folderPath, StringComparison.Ordinal))
         {
@@ -125,8 +126,10 @@ public sealed class ImapMailServer : IMailServer
             return TrashOutcome.DeletedPermanently;
         }
         var folder = await OpenAsync(folderPath, FolderAccess.ReadWrite, fresh: false, ct);
-        await folder.MoveToAsync(Ids(uids), trash, ct);
-        return TrashOutcome.MovedToTrash;
+        var moved = await folder.MoveToAsync(Ids(uids), trash, ct);
+        if (!permanent || moved.Destination.Count == 0) return TrashOutcome.MovedToTrash;
+        await DeleteAsync(trash.FullName, moved.Destination.Select(u => u.Id).ToList(), ct);
+        return TrashOutcome.DeletedPermanently;
     }
 
     public async Task EnsureFolderAsync(string folderPath, string delimiter, CancellationToken ct)

@@ -79,16 +79,22 @@ public class ImapMailServerTests
     }
 
     [Fact]
-    public async Task Trash_moves_to_Trash_or_deletes_permanently()
+    public async Task Trash_moves_to_Trash_or_deletes_permanently_also_on_Gmail()
     {
-        await using var s = await ConnectAsync(NewUser());
+        var o = NewUser();
+        await using var s = await ConnectAsync(o);
         var a = await SeedAsync(s, "INBOX", "a", Old);
         var b = await SeedAsync(s, "INBOX", "b", Old);
+        var c = await SeedAsync(s, "INBOX", "c", Old);
+        o.GmailMode = true; // there a delete only drops the label, so it goes through the Trash
+        await using var gmail = await ConnectAsync(o);
 
         Assert.Equal(TrashOutcome.MovedToTrash, await s.TrashAsync("INBOX", new[] { a }, false, default));
         Assert.Equal(TrashOutcome.DeletedPermanently, await s.TrashAsync("INBOX", new[] { b }, true, default));
+        Assert.Equal(TrashOutcome.DeletedPermanently, await gmail.TrashAsync("INBOX", new[] { c }, true, default));
 
         Assert.Empty(await MessagesAsync(s, "INBOX"));
-        Assert.Single(await MessagesAsync(s, "Trash"));
+        var left = Assert.Single(await MessagesAsync(s, "Trash"));
+        Assert.Equal("a", Assert.Single(await s.FetchHeadersAsync("Trash", new[] { left.Uid }, default)).Subject);
     }
 }
