@@ -107,6 +107,8 @@ public sealed class ImapMailServer : IMailServer
     public async Task DeleteAsync(string folderPath, IReadOnlyList<uint> uids, CancellationToken ct)
     {
         if (uids.Count == 0) return;
+        // Sem UIDPLUS os \Deleted ficariam marcados à espera de um EXPUNGE de outro cliente.
+        if (!SupportsSafeDelete) throw new NotSupportedException("O servidor não apaga UIDs concretos (sem UID EXPUNGE); nada foi apagado.");
         var folder = await OpenAsync(folderPath, FolderAccess.ReadWrite, fresh: false, ct);
         var ids = Ids(uids);
         await folder.AddFlagsAsync(ids, MessageFlags.Deleted, true, ct);
