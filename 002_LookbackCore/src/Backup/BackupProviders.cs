@@ -213,11 +213,13 @@ public sealed class FtpsBackupProvider : IBackupProvider
             var cert = e.Certificate;
             if (cert is null) { e.Accept = false; return; }             // sem certificado, sem ligação
             var pin = BackupProviders.Hex(cert.GetCertHash(HashAlgorithmName.SHA256));
-            seenCertificate?.Invoke(pin);                               // o receptor decide e fica com a impressão digital
             // A chain that validates with no policy errors is enough. Otherwise, such as with a
             // self-signed certificate, only the stored pin lets it through.
             e.Accept = e.PolicyErrors == System.Net.Security.SslPolicyErrors.None   // certificado confiável → basta
                        || BackupProviders.SameFingerprint(pin, s.Fingerprint);       // autoassinado → só se bater com a guardada
+            // Only a refused certificate reaches the receiver, so a later login failure is not
+            // reported as an unknown certificate.
+            if (!e.Accept) seenCertificate?.Invoke(pin);
         };
         return client;
     }
@@ -295,4 +297,76 @@ public sealed class FtpsBackupProvider : IBackupProvider
         try { _client.Dispose(); } catch (Exception) { }
         return ValueTask.CompletedTask;
     }
+}
+
+/// <summary>
+/// Os tipos de destino e o que é comum aos fornecedores: validar as configurações, abrir o
+/// fornecedor certo e comparar impressões digitais.
+/// </summary>
+public static class BackupProviders
+{
+    /// <summary>Os tipos de destino aceites.</summary>
+    public static readonly IReadOnlyList<string> Kinds = ["local", "sftp", "ftps", "smb", "gdrive", "onedrive"];
+
+    /// <summary>
+    /// Lower-case hex, the same form as <see cref="Hashing.Sha256Hex"/>.
+    /// </summary>
+    public static string Hex(byte[] bytes) => Convert.ToHexString(bytes).ToLowerInvariant();
+
+    /// <summary>
+    /// Case, ":" and spaces are ignored, so "AB:CD" matches "abcd". Nothing stored never matches.
+    /// </summary>
+    public static bool SameFingerprint(string seen, string? stored)
+    {
+        if (string.IsNullOrEmpty(stored)) return false;
+        static string Norm(string f) => new(f.Where(ch => ch != ':' && !char.IsWhiteSpace(ch)).ToArray());
+        return string.Equals(Norm(seen), Norm(stored), StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>O que falta ou está errado nas configurações de um destino; <c>null</c> se estão completas.</summary>
+    public static string? Validate(string kind, BackupSettings s)
+    {
+        if (s.Port is < 0 or > 65535)
+            return "A porta tem de estar entre 1 e 65535.";
+        static bool Blank(string? v) => string.IsNullOrWhiteSpace(v);
+        switch (kind)
+        {
+            case "local":
+                return Blank(s.Path) ? "Indique a pasta onde guardar as cópias." : null;
+            case "sftp":
+            case "ftps":
+                if (Blank(s.Host)) return "Indique o servidor.";
+                return Blank(s.Username) ? "Indique o utilizador." : null;
+            case "smb":
+                if (Blank(s.Host)) return "Indique o servidor.";
+                if (Blank(s.Share)) return "Indique a partilha.";
+                return s.Port is 0 or 445 ? null : "O SMB só é suportado na porta 445.";
+            case "gdrive":
+                return null;
+            case "onedrive":
+                return Blank(s.ClientId)
+                    ? "O Microsoft 365 não está configurado neste computador (falta o ID da aplicação)."
+                    : null;
+            default:
+                return "Tipo de destino desconhecido: " + kind + ".";
+        }
+    }
+
+    /// <summary>
+    /// Abre o fornecedor do tipo indicado. <paramref name="secret"/> é a palavra-passe ou, numa
+    /// nuvem, a sessão guardada; quando a nuvem a renova, o novo valor vai para
+    /// <paramref name="onSecretUpdated"/>.
+    /// </summary>
+    public static async Task<IBackupProvider> OpenAsync(
+        string kind, BackupSettings s, string? secret, CancellationToken ct,
+        Action<string>? onSecretUpdated, IGoogleAuth google, IOneDriveAuth oneDrive) => kind switch
+    {
+        "local" => new LocalBackupProvider(s.Path!),
+        "sftp" => await SftpBackupProvider.ConnectAsync(s, secret, ct),
+        "ftps" => await FtpsBackupProvider.ConnectAsync(s, secret, ct),
+        "smb" => await SmbBackupProvider.ConnectAsync(s, secret ?? "", ct),
+        "gdrive" => await GoogleDriveBackupProvider.ConnectAsync(s, secret ?? "", onSecretUpdated, ct, google),
+        "onedrive" => await OneDriveBackupProvider.ConnectAsync(s, secret ?? "", onSecretUpdated, ct, oneDrive),
+        _ => throw new ArgumentException("Tipo de destino desconhecido: " + kind + ".", nameof(kind)),
+    };
 }

@@ -298,7 +298,7 @@ public static class BackupService
                         progress?.Report(new BackupProgress(label, "Sem alterações", index, total));
                         // An unchanged source returns before retention, so nothing is pruned on
                         // this run.
-                        return new BackupAccountResult(src.AccountName, prev.FileName, prevSize, true, null, 0, encrypted, archiveName, Unchanged: true);
+                        return new BackupAccountResult(src.AccountName, prev.FileName, prevSize, true, null, 0, encrypted, archiveName, Skipped: true);
                     }
                 }
                 // The snapshot is written under a random name in tempDir, so concurrent or failed
@@ -555,13 +555,10 @@ public static class BackupService
                     await fs.CopyToAsync(output, ct);
             }
 
-            using (var check = Storage.ArchiveStore.Open(plain, false, 9, null, true))
+            var integrity = IntegrityOf(plain, encrypted ? remoteName[..^".lkb".Length] : remoteName);
+            if (integrity != "ok")
             {
-                var integrity = check.IntegrityCheck();
-                if (integrity != "ok")
-                {
-                    throw new InvalidDataException("A cópia restaurada falhou a verificação: " + integrity);
-                }
+                throw new InvalidDataException("A cópia restaurada falhou a verificação: " + integrity);
             }
             // File.Move without overwrite also fails if dest appeared since the earlier check.
             File.Move(plain, dest);
@@ -571,6 +568,44 @@ public static class BackupService
             TryDelete(download);
             TryDelete(plain);
         }
+    }
+
+    /// <summary>
+    /// Verifica um ficheiro restaurado conforme o seu tipo: as definições têm de ser JSON legível,
+    /// a cache online uma base SQLite íntegra e o resto um arquivo íntegro. Devolve "ok" ou o problema.
+    /// </summary>
+    private static string IntegrityOf(string path, string name)
+    {
+        if (name.EndsWith(SettingsSuffix, StringComparison.OrdinalIgnoreCase))
+        {
+            try
+            {
+                using var fs = File.OpenRead(path);
+                using var doc = System.Text.Json.JsonDocument.Parse(fs);
+                return "ok";
+            }
+            catch (System.Text.Json.JsonException ex)
+            {
+                return ex.Message;
+            }
+        }
+        if (name.EndsWith(OnlineSuffix, StringComparison.OrdinalIgnoreCase))
+        {
+            // The cache is not an archive, so it is checked on a plain connection that never
+            // migrates it, outside the pool so the file can be moved afterwards.
+            using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+            {
+                DataSource = path,
+                Mode = SqliteOpenMode.ReadOnly,
+                Pooling = false,
+            }.ToString());
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = "PRAGMA integrity_check";
+            return Convert.ToString(command.ExecuteScalar(), CultureInfo.InvariantCulture) ?? "desconhecido";
+        }
+        using var check = Storage.ArchiveStore.Open(path, false, 9, null, true);
+        return check.IntegrityCheck();
     }
 
     private static void TryDelete(string path)

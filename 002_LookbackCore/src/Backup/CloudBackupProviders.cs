@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Lookback.Core.Graph;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 
@@ -53,6 +52,71 @@ internal sealed class CloudHttp
         // The delay can be injected so retries can be tested without waiting. By default it is
         // Task.Delay.
         _delay = delay ?? Task.Delay;
+    }
+
+    /// <summary>
+    /// Envia um pedido com o token de acesso, repetindo o que é passageiro: 429, 5xx, limite de
+    /// pedidos do Google (403), falha de rede ou tempo esgotado. Um 401 renova o token uma vez.
+    /// Devolve a resposta de sucesso (2xx ou um dos <paramref name="alsoOk"/>); o resto é
+    /// <see cref="CloudBackupException"/>.
+    /// </summary>
+    /// <param name="make">Builds a fresh request for every attempt, since a request can be sent only once.</param>
+    /// <param name="authorize">False for URLs that refuse a bearer header (OneDrive's upload URL).</param>
+    public async Task<HttpResponseMessage> SendAsync(
+        Func<HttpRequestMessage> make,
+        CancellationToken ct,
+        bool authorize = true,
+        HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead,
+        params HttpStatusCode[] alsoOk)
+    {
+        var refreshed = false;
+        var force = false;
+        for (var attempt = 1; ; attempt++)
+        {
+            HttpResponseMessage r;
+            using (var request = make())
+            {
+                if (authorize)
+                    request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await _token(force, ct));
+                force = false;
+                try
+                {
+                    r = await _http.SendAsync(request, completion, ct);
+                }
+                catch (Exception ex) when (ex is HttpRequestException
+                                           || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+                {
+                    // A network failure or a timeout that ct did not cause is retried like a 5xx.
+                    if (attempt >= MaxAttempts)
+                        throw new CloudBackupException("Não foi possível contactar " + _service + ". Verifique a ligação à internet.",
+                                                       null, ex);
+                    await _delay(Backoff(attempt, null), ct);
+                    continue;
+                }
+            }
+
+            if (r.IsSuccessStatusCode || alsoOk.Contains(r.StatusCode))
+                return r;
+
+            using (r)
+            {
+                // A rejected token is refreshed once, without waiting and without using up an
+                // attempt.
+                if (r.StatusCode == HttpStatusCode.Unauthorized && authorize && !refreshed)
+                {
+                    refreshed = force = true;
+                    attempt--;
+                    continue;
+                }
+                var body = await SafeBody(r);
+                var transient = r.StatusCode == HttpStatusCode.TooManyRequests
+                                || (int)r.StatusCode >= 500
+                                || (r.StatusCode == HttpStatusCode.Forbidden && IsRateLimit(body));
+                if (!transient || attempt >= MaxAttempts)
+                    throw new CloudBackupException(Describe(r.StatusCode, body, transient), r.StatusCode);
+                await _delay(Backoff(attempt, RetryAfter(r)), ct);
+            }
+        }
     }
 
     /// <summary>
