@@ -164,7 +164,10 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
         Check(status, dir);
         try
         {
-            Check(((INTFileStore)_store).QueryDirectory(out var entries, h, "*", FileInformationClass.FileDirectoryInformation), dir);
+            var listed = ((INTFileStore)_store).QueryDirectory(out var entries, h, "*", FileInformationClass.FileDirectoryInformation);
+            // SMBLibrary reads until the server says there is nothing more, so a complete listing
+            // ends with STATUS_NO_MORE_FILES.
+            if (listed != NTStatus.STATUS_NO_MORE_FILES) Check(listed, dir);
             return entries.OfType<FileDirectoryInformation>()
                 .Where(e => (e.FileAttributes & SMBLibrary.FileAttributes.Directory) == 0) // ignora "." e ".."
                 .Select(e => new RemoteBackupFile(e.FileName, e.EndOfFile,
