@@ -51,6 +51,9 @@ internal static class Program
             : null;
 
         var openedByService = args.Contains("--aberta-pelo-servico");
+        var version = typeof(Program).Assembly
+            .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
+            .OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion?.Split('+')[0] ?? "0.0.0";
 
         // "--run-due" corre como processo efémero (iniciado pelo agendador nativo): sem janela nem hosting de UI.
         if (args.Contains("--run-due"))
@@ -62,7 +65,7 @@ internal static class Program
             }
             // Both mutex names are passed so that this short-lived run and the open window can
             // coordinate.
-            return RunDue.Run(new ApiOptions { DataDir = home, Version = "run-due" }, SingleInstanceMutexName, RunOnceMutexName);
+            return RunDue.Run(new ApiOptions { DataDir = home, Version = version }, SingleInstanceMutexName, RunOnceMutexName);
         }
 
         // Atualização em curso: ninguém abre Lookback até ela acabar.
@@ -86,9 +89,6 @@ internal static class Program
 
             var shell = new PhotinoShell();
             var token = NewToken();
-            var version = typeof(Program).Assembly
-                .GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)
-                .OfType<System.Reflection.AssemblyInformationalVersionAttribute>().FirstOrDefault()?.InformationalVersion?.Split('+')[0] ?? "0.0.0";
             var app = LookbackServer.Build(new ApiOptions
             {
                 DataDir = home,
