@@ -254,22 +254,28 @@ internal static partial class Endpoints
                 msg.HtmlBody is not null, attachments);
         });
 
-        // The mail's own HTML, served from this origin for the viewer's frame. Its own policy lets it
-        // show inline images and styles but never run anything or reach out.
         app.MapGet("/api/accounts/{id}/messages/{mid:long}/html", (HttpContext ctx, AppServices s, string id, long mid, string? archiveId) =>
-        {
-            var (_, _, msg) = LoadMessage(s, id, mid, archiveId);
-            ctx.Response.Headers.ContentSecurityPolicy =
-                "default-src 'none'; img-src data: cid:; style-src 'unsafe-inline'; frame-ancestors 'self'; sandbox";
-            return Results.Content(msg.HtmlBody ?? string.Empty, "text/html; charset=utf-8");
-        });
+            HtmlOf(ctx, LoadMessage(s, id, mid, archiveId).Message));
 
         app.MapGet("/api/accounts/{id}/messages/{mid:long}/attachments/{index:int}", (AppServices s, string id, long mid, int index, string? archiveId) =>
-        {
-            var (_, _, msg) = LoadMessage(s, id, mid, archiveId);
-            var a = msg.Attachments.ElementAtOrDefault(index) ?? throw new ApiException(404, "O anexo não existe.");
-            return Results.File(AttachmentBytes(a), a.ContentType.MimeType, AttachmentName(a, index));
-        });
+            AttachmentOf(LoadMessage(s, id, mid, archiveId).Message, index));
+    }
+
+    /// <summary>
+    /// The mail's own HTML, served from this origin for the viewer's frame. Its own policy lets it
+    /// show inline images and styles but never run anything or reach out.
+    /// </summary>
+    private static IResult HtmlOf(HttpContext ctx, MimeMessage msg)
+    {
+        ctx.Response.Headers.ContentSecurityPolicy =
+            "default-src 'none'; img-src data: cid:; style-src 'unsafe-inline'; frame-ancestors 'self'; sandbox";
+        return Results.Content(msg.HtmlBody ?? string.Empty, "text/html; charset=utf-8");
+    }
+
+    private static IResult AttachmentOf(MimeMessage msg, int index)
+    {
+        var a = msg.Attachments.ElementAtOrDefault(index) ?? throw new ApiException(404, "O anexo não existe.");
+        return Results.File(AttachmentBytes(a), a.ContentType.MimeType, AttachmentName(a, index));
     }
 
     /// <summary>Uma mensagem do arquivo indicado (sem ele, o atual), já lida do ficheiro.</summary>
@@ -420,10 +426,7 @@ internal static partial class Endpoints
             OnlineMessageRow row;
             using (var cache = OnlineCache.Open(path))
                 row = cache.GetMessage(folder, uid, set.Lookup()) ?? throw new ApiException(404, Gone);
-            byte[] raw;
-            await using (var server = await s.ConnectAsync(acc, ct))
-                raw = await server.FetchRawAsync(folder, uid, ct);
-            var msg = MimeMessage.Load(new MemoryStream(raw));
+            var msg = await FetchOnline(s, acc, folder, uid, ct);
             var attachments = msg.Attachments.Select((a, n) => new AttachmentDto(n, AttachmentName(a, n),
                 a.ContentType.MimeType, AttachmentBytes(a).LongLength)).ToList();
             var archived = set.FindArchived(folder, row.UidValidity, uid) is { } hit
@@ -431,6 +434,12 @@ internal static partial class Endpoints
             return new OnlineMessageDetailDto(ToDto(row), msg.TextBody ?? string.Empty, msg.HtmlBody is not null,
                 attachments, archived);
         });
+
+        app.MapGet("/api/accounts/{id}/online/messages/{uid}/html", async (HttpContext ctx, AppServices s, string id, uint uid, string folder, CancellationToken ct) =>
+            HtmlOf(ctx, await FetchOnline(s, s.GetAccount(id), folder, uid, ct)));
+
+        app.MapGet("/api/accounts/{id}/online/messages/{uid}/attachments/{index:int}", async (AppServices s, string id, uint uid, int index, string folder, CancellationToken ct) =>
+            AttachmentOf(await FetchOnline(s, s.GetAccount(id), folder, uid, ct), index));
 
         app.MapPost("/api/accounts/{id}/online/delete", async (AppServices s, string id, OnlineDeleteInput i, CancellationToken ct) =>
         {
@@ -460,6 +469,13 @@ internal static partial class Endpoints
             }
             return new OnlineDeleteResultDto(deleted, permanent, errors);
         });
+    }
+
+    /// <summary>Uma mensagem da caixa online, trazida do servidor.</summary>
+    private static async Task<MimeMessage> FetchOnline(AppServices s, AccountConfig acc, string folder, uint uid, CancellationToken ct)
+    {
+        await using var server = await s.ConnectAsync(acc, ct);
+        return MimeMessage.Load(new MemoryStream(await server.FetchRawAsync(folder, uid, ct)));
     }
 
     private static OnlineMessageDto ToDto(OnlineMessageRow r) => new(r.Folder, r.Uid, r.UidValidity, r.InternalDate,

@@ -124,11 +124,14 @@ internal sealed class UpdateStateFile
                 if (File.Exists(_path)
                     && JsonNode.Parse(File.ReadAllText(_path)) is JsonObject obj)
                 {
+                    // The keys are read only when first used: counting them here brings a repeated
+                    // key out now, as an ArgumentException caught below, instead of at a later read.
+                    _ = obj.Count;
                     return obj;
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-                                            or JsonException)
+                                            or JsonException or ArgumentException)
             {
                 // unreadable: the write after this replaces it
             }

@@ -74,6 +74,8 @@ public sealed class ScheduleTests
         File.WriteAllText(path, """{"canal": 5, "feed": ["https://x.example/"]}""");
         var state = new UpdateStateFile(path);
         Assert.Equal(("estavel", (Uri?)null), (state.Channel, state.Feed));
+        File.WriteAllText(path, """{"canal": "teste", "canal": "teste"}""");
+        Assert.Equal("estavel", state.Channel);
         File.Delete(path);
     }
 }
