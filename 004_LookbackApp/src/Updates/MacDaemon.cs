@@ -75,7 +75,7 @@ internal static class MacDaemon
             while (true)
             {
                 var connection = await listener.AcceptAsync(stop.Token).ConfigureAwait(false);
-                _ = daemon.HandleAsync(connection, peer);
+                _ = Task.Run(() => daemon.HandleAsync(connection, peer));
             }
         }
         catch (OperationCanceledException)
