@@ -42,7 +42,7 @@ public static class BackupCrypto
         var sealedChunk = new byte[ChunkSize + TagSize];
         for (uint index = 0; ; index++)
         {
-            var n = await ReadFullAsync(input, plain, ct);
+            var n = await input.ReadAtLeastAsync(plain, plain.Length, throwOnEndOfStream: false, ct);
             // A short chunk is the last one; input that ends on a chunk boundary gets an empty last
             // chunk, so the reader always finds one marked final.
             var final = n < ChunkSize;
@@ -57,7 +57,7 @@ public static class BackupCrypto
     public static async Task DecryptAsync(Stream input, Stream output, string passphrase, CancellationToken ct)
     {
         var header = new byte[HeaderSize];
-        if (await ReadFullAsync(input, header, ct) < HeaderSize || !header.AsSpan(0, 3).SequenceEqual(Magic))
+        if (await input.ReadAtLeastAsync(header, HeaderSize, throwOnEndOfStream: false, ct) < HeaderSize || !header.AsSpan(0, 3).SequenceEqual(Magic))
             throw new BackupDecryptionException("O ficheiro não é uma cópia cifrada válida.");
         if (header[3] != Version)
             throw new BackupDecryptionException("Esta cópia foi cifrada num formato que esta versão não conhece.");
@@ -76,7 +76,7 @@ public static class BackupCrypto
         var plain = new byte[chunkSize];
         for (uint index = 0; ; index++)
         {
-            var n = await ReadFullAsync(input, sealedChunk, ct);
+            var n = await input.ReadAtLeastAsync(sealedChunk, sealedChunk.Length, throwOnEndOfStream: false, ct);
             // Fewer bytes than a tag means the file ended before its final chunk.
             if (n < TagSize)
                 throw new BackupDecryptionException("A cópia cifrada está incompleta.");
@@ -116,21 +116,5 @@ public static class BackupCrypto
         BinaryPrimitives.WriteUInt32BigEndian(nonce.AsSpan(PrefixSize), index);
         nonce[11] = final ? (byte)1 : (byte)0;
         return nonce;
-    }
-
-    /// <summary>
-    /// ReadAsync may return fewer bytes than asked, so it loops until the buffer is full or the
-    /// stream ends.
-    /// </summary>
-    private static async Task<int> ReadFullAsync(Stream s, byte[] buf, CancellationToken ct)
-    {
-        int total = 0;
-        while (total < buf.Length)
-        {
-            int n = await s.ReadAsync(buf.AsMemory(total), ct);
-            if (n == 0) break;
-            total += n;
-        }
-        return total;
     }
 }
