@@ -120,8 +120,10 @@ internal static class Program
             {
                 Console.WriteLine("Lookback a correr em " + openUrl);
                 Console.WriteLine("Prima Ctrl+C para terminar.");
-                // Blocks until the host is asked to stop, for example with Ctrl+C.
-                app.WaitForShutdown();
+                // Blocks until the host is asked to stop, for example with Ctrl+C; then, as when the
+                // window closes, the running jobs are cancelled before the host stops.
+                app.Lifetime.ApplicationStopping.WaitHandle.WaitOne();
+                LookbackServer.Shutdown(app, TimeSpan.FromSeconds(10));
                 return 0;
             }
 
