@@ -153,17 +153,19 @@ public sealed class SftpBackupProvider : IBackupProvider
     {
         var final = Remote(name);
         var part = final + ".part";
+        var previousGone = false;
         try
         {
             _client.UploadFile(data, part, canOverride: true);
             var id = Remote(name);
             // The existing final file is removed first so the rename does not run into it.
-            if (_client.Exists(id)) _client.DeleteFile(id);
+            if (_client.Exists(id)) { _client.DeleteFile(id); previousGone = true; }
             _client.RenameFile(part, id);
         }
         catch
         {
-            try { if (_client.Exists(part)) _client.DeleteFile(part); } catch { }
+            // Once the previous file is gone the verified .part is the only copy left, so it stays.
+            try { if (!previousGone && _client.Exists(part)) _client.DeleteFile(part); } catch { }
             throw;
         }
     }, ct);
@@ -256,20 +258,22 @@ public sealed class FtpsBackupProvider : IBackupProvider
     {
         var final = Remote(name);
         var part = final + ".part";
+        var previousGone = false;
         try
         {
             // Overwrite replaces a .part left behind by an earlier failed attempt.
             var status = await _client.UploadStream(data, part, FtpRemoteExists.Overwrite, false, null, ct);
             // A Failed status is turned into an exception so the catch removes the partial file.
             if (status == FtpStatus.Failed) throw new IOException("O servidor recusou o envio.");
-            if (await _client.FileExists(final, ct)) await _client.DeleteFile(final, ct);
+            if (await _client.FileExists(final, ct)) { await _client.DeleteFile(final, ct); previousGone = true; }
             await _client.Rename(part, final, ct);
         }
         catch
         {
             // CancellationToken.None lets the cleanup run even when ct is what cancelled the
             // upload. Cleanup errors are swallowed so the original exception is the one rethrown.
-            try { if (await _client.FileExists(part, CancellationToken.None)) await _client.DeleteFile(part, CancellationToken.None); }
+            // Once the previous file is gone the verified .part is the only copy left, so it stays.
+            try { if (!previousGone && await _client.FileExists(part, CancellationToken.None)) await _client.DeleteFile(part, CancellationToken.None); }
             catch { }
             throw;
         }

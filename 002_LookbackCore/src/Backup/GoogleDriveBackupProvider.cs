@@ -229,9 +229,6 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
             var sessionUrl = await StartSession(partName, ct);
             (id, _, _) = await SendChunks(sessionUrl, data, total, ct);
 
-            // The previous complete file is removed only after the replacement passed verification.
-            foreach (var (oldId, _, _, _, _) in await QueryAsync(name, ct))
-                using (await _cloud.SendAsync(() => new HttpRequestMessage(HttpMethod.Delete, Api + "files/" + oldId), ct)) { }
             string fid = id;
             using (var rn = await ReadJson(await _cloud.SendAsync(
                 () => Json(HttpMethod.Patch, Api + "files/" + fid + "?fields=id,name,size,md5Checksum",
@@ -243,6 +240,11 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
                 if (rn.RootElement.TryGetProperty("name", out var rv) && rv.GetString() != name)
                     throw new CloudBackupException("O Google Drive não aceitou o nome final do ficheiro.");
             }
+            // The previous complete file is removed only after the replacement passed verification
+            // and took the name (Drive allows duplicate names), so a failed rename leaves it in place.
+            foreach (var (oldId, _, _, _, _) in await QueryAsync(name, ct))
+                if (oldId != fid)
+                    using (await _cloud.SendAsync(() => new HttpRequestMessage(HttpMethod.Delete, Api + "files/" + oldId), ct)) { }
         }
         catch
         {

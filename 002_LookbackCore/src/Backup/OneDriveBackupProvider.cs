@@ -253,10 +253,12 @@ public sealed class OneDriveBackupProvider : IBackupProvider, IAsyncDisposable
                 ? await UploadSmall(partName, src, total, ct)
                 : await UploadSession(partName, src, total, ct);
             var id = doc.RootElement.GetProperty("id").GetString()!;
+            var previousGone = false;
             try
             {
                 // a cópia anterior sai só depois de o novo ficheiro estar enviado e verificado
                 await DeleteAsync(name, ct);
+                previousGone = true;
                 // Renames the verified .part to the final name, which the delete above has just
                 // freed.
                 using (await ReadJson(await _cloud.SendAsync(
@@ -266,7 +268,8 @@ public sealed class OneDriveBackupProvider : IBackupProvider, IAsyncDisposable
             }
             catch
             {
-                await TryDeletePart(id);
+                // Once the previous copy is gone the verified .part may be the only one left: it stays.
+                if (!previousGone) await TryDeletePart(id);
                 throw;
             }
         }

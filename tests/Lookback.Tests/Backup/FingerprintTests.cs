@@ -30,4 +30,19 @@ public class FingerprintTests
         Assert.Contains("mudou", changed.Message);
         Assert.Equal(seen, changed.Fingerprint);
     }
+
+    /// <summary>
+    /// A certificate the system trusts (ftp.start's second vsftpd) needs no stored fingerprint, and a
+    /// wrong password there is told as a login failure, not as an unknown certificate.
+    /// </summary>
+    [Fact]
+    public async Task TrustedFtpsCertificate_NeedsNoFingerprint()
+    {
+        var (s, pw) = Server("ftps");
+        s.Port = int.Parse(Env("LOOKBACK_TEST_FTPS_TRUSTED_PORT"));
+        await using (await OpenAsync("ftps", s, pw)) { }
+        var login = await Record.ExceptionAsync(() => OpenAsync("ftps", s, pw + "-errada"));
+        Assert.NotNull(login);
+        Assert.IsNotType<BackupFingerprintException>(login);
+    }
 }

@@ -118,4 +118,48 @@ public sealed class CloudFlowTests
         // Decrypted on the way back: a SQLite file again (the copy is a VACUUM INTO snapshot, not the same bytes).
         Assert.Equal("SQLite format 3\0"u8.ToArray(), File.ReadAllBytes(outPath)[..16]);
     }
+
+    /// <summary>Refuses every rename (PATCH) once Refuse is set; everything else reaches the stand-in.</summary>
+    private sealed class RenameRefused() : DelegatingHandler(new HttpClientHandler())
+    {
+        public bool Refuse;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Refuse && request.Method == HttpMethod.Patch
+                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest) { Content = new StringContent("{}") })
+                : base.SendAsync(request, ct);
+    }
+
+    /// <summary>
+    /// Uploading a name again when the rename fails keeps a complete copy: Drive the previous one under the
+    /// name, OneDrive (which frees the name first) the new one as ".part".
+    /// </summary>
+    [Theory]
+    [InlineData("gdrive", "google")]
+    [InlineData("onedrive", "onedrive")]
+    public async Task Failed_rename_keeps_a_complete_backup(string kind, string store)
+    {
+        await using var api = await ApiServer.StartAsync();
+        await api.Call("PUT", "/api/settings", new { m365ClientId = ClientId, googleClientId = ClientId, googleClientSecret = "segredo" });
+        var t = await api.Call("POST", "/api/backup-targets", new
+        {
+            name = "Nuvem", kind, encrypt = false, flowId = await SignIn(api, store, NewUser()),
+        });
+        var target = api.Services.WithConfig(c => c.GetBackupTarget(Str(t, "id")))!;
+        var settings = Lookback.Core.Backup.BackupSettings.FromJson(target.SettingsJson);
+        var secret = Backups.SecretFor(api.Services, kind, target.Id)!;
+        var http = new RenameRefused();
+        using var client = new HttpClient(http);
+        await using var drive = kind == "gdrive"
+            ? await Lookback.Core.Backup.GoogleDriveBackupProvider.ConnectAsync(settings, secret, null, api.Services.GoogleAuth, client, null, default)
+            : await Lookback.Core.Backup.OneDriveBackupProvider.ConnectAsync(settings, secret, null, api.Services.OneDriveAuth, client, null, default);
+        byte[] before = [1, 2, 3], after = [4, 5, 6, 7];
+        await drive.UploadAsync("copia.lkb", new MemoryStream(before), default);
+
+        http.Refuse = true;
+        await Assert.ThrowsAnyAsync<Exception>(() => drive.UploadAsync("copia.lkb", new MemoryStream(after), default));
+        var kept = new MemoryStream();
+        await drive.DownloadAsync(kind == "gdrive" ? "copia.lkb" : "copia.lkb.part", kept, default);
+        Assert.Equal(kind == "gdrive" ? before : after, kept.ToArray());
+    }
 }
