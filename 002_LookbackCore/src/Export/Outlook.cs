@@ -217,7 +217,9 @@ public sealed class OutlookMail
 
         var attachments = new List<OutlookAttachment>();
         var index = 0;
-        foreach (var entity in message.Attachments)
+        // Inline parts referenced by content id (embedded images) are not attachments to MimeKit,
+        // but Outlook needs them beside the HTML body.
+        foreach (var entity in message.BodyParts.Where(p => p.IsAttachment || p is MimePart { ContentId: not null } and not TextPart))
         {
             // The index counts every attachment entity, including skipped ones, so fallback names
             // follow the position in the message.

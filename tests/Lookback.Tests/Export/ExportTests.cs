@@ -171,4 +171,21 @@ public sealed class ExportTests : IDisposable
         Assert.Equal(info.Reason, ex.Message);
         Assert.False(File.Exists(pst));
     }
+
+    [Fact]
+    public void Outlook_mail_keeps_inline_images_beside_the_attachments()
+    {
+        var body = new MimeKit.BodyBuilder { HtmlBody = "<p>Olá <img src=\"cid:logo@exemplo\"></p>" };
+        body.LinkedResources.Add("logo.png", new byte[] { 137, 80, 78, 71 }).ContentId = "logo@exemplo";
+        body.Attachments.Add("fatura.pdf", "pdf"u8.ToArray());
+        var message = new MimeKit.MimeMessage { Subject = "Com imagem", Body = body.ToMessageBody() };
+        using var eml = new MemoryStream();
+        message.WriteTo(eml);
+
+        var mail = OutlookMail.FromEml(eml.ToArray(), DateTimeOffset.UnixEpoch);
+        Assert.Equal(["fatura.pdf", "logo.png"], mail.Attachments.Select(a => a.FileName).Order());
+        var logo = Assert.Single(mail.Attachments, a => a.FileName == "logo.png");
+        Assert.Equal("logo@exemplo", logo.ContentId);
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, logo.Content);
+    }
 }
