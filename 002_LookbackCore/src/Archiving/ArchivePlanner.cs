@@ -92,10 +92,11 @@ public static class ArchivePlanner
 
                 // Folders with no eligible messages are left out of the plan. ToDelete equals the
                 // number already archived, because only messages that have a copy are counted as
-                // deletable.
+                // deletable, and is 0 when the job does not delete.
                 if (considered > 0)
                     plan.Folders.Add(new PlanFolder(
-                        folder.Path, considered, already, considered - already, bytes, ToDelete: already));
+                        folder.Path, considered, already, considered - already, bytes,
+                        ToDelete: job.DeleteAfterVerify ? already : 0));
             }
             catch (OperationCanceledException) { throw; }
             catch (Exception ex) { plan.Warnings.Add($"{folder.Path}: {ex.Message}"); }

@@ -418,10 +418,14 @@ public sealed class ConfigStore : IDisposable
             ("@k", idOrName)).FirstOrDefault();
 
     /// <summary>
-    /// With foreign_keys on, this cascades to the account's rules and archives.
+    /// With foreign_keys on, this cascades to the account's rules and archives; the backup state of
+    /// those archives has no foreign key and is removed first.
     /// </summary>
-    public bool RemoveAccount(string id) =>
-        _db.Exec("DELETE FROM accounts WHERE id = @id", ("@id", id)) > 0;
+    public bool RemoveAccount(string id)
+    {
+        _db.Exec("DELETE FROM backup_state WHERE archive_id IN (SELECT id FROM archives WHERE account_id = @id)", ("@id", id));
+        return _db.Exec("DELETE FROM accounts WHERE id = @id", ("@id", id)) > 0;
+    }
 
     // ----------------------------------------------------------------- regras
 
