@@ -247,7 +247,8 @@ public sealed class JobManager
         _ = Task.Run(async () =>
         {
             try { var result = await work(job, job.Cts.Token).ConfigureAwait(false); job.Complete(result); }
-            catch (OperationCanceledException) { job.MarkCancelled(); }
+            // Only the job's own token makes it cancelled; a timeout inside the work is a failure.
+            catch (OperationCanceledException) when (job.Cts.IsCancellationRequested) { job.MarkCancelled(); }
             catch (Exception ex) { job.Fail(ErrorMessages.Friendly(ex)); }
         });
         return job;

@@ -175,6 +175,8 @@ internal static class TaskRunners
         // This holds the ids of the backup targets already run by this task before deleting. It is
         // handed to RunAfterArchive along with the task.
         var ran = new HashSet<string>(StringComparer.Ordinal);
+        // The deleting pass of a guarded run, once it starts; its deletions belong in a partial result.
+        ArchiveReport? second = null;
         ArchiveResultDto result;
         try
         {
@@ -211,7 +213,7 @@ internal static class TaskRunners
                 {
                     job.Log("Cópias de segurança confirmadas. A apagar no servidor o que está arquivado e verificado…");
                     job.SetPhase("A apagar no servidor…");
-                    var second = new ArchiveReport();
+                    second = new ArchiveReport();
                     // The second pass reuses the caller's request and deletes what is archived and
                     // verified. Messages copied in the first pass should now show up as already
                     // archived, which is why copied counts come only from the first result.
@@ -225,7 +227,7 @@ internal static class TaskRunners
             // On cancellation, whatever the passes have reported so far is stored on the task
             // before rethrowing, so the interface can show the partial work.
             report.Cancelled = true;
-            job.SetPartialResult(ToDto(report));
+            job.SetPartialResult(second is null ? ToDto(report) : MergeResults(ToDto(report), ToDto(second)));
             throw;
         }
         LogSummary(job, result);

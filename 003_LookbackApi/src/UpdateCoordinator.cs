@@ -199,8 +199,9 @@ public sealed class UpdateCoordinator : IDisposable
         }
         catch (OperationCanceledException)
         {
-            // A cancelled check leaves the offer as it was.
-            lock (_gate) _state = _available is null ? "idle" : "available";
+            // A cancelled check leaves the offer as it was, and an install started meanwhile keeps
+            // its state.
+            lock (_gate) if (_state == "checking") _state = _available is null ? "idle" : "available";
             return null;
         }
 
@@ -240,7 +241,8 @@ public sealed class UpdateCoordinator : IDisposable
                     if (manual) _error = "A versão publicada não passou na verificação.";
                     break;
             }
-            _state = _available is null ? "idle" : "available";
+            // An install started while the check ran owns the state from then on.
+            if (_state == "checking") _state = _available is null ? "idle" : "available";
         }
         return result.Status;
     }
