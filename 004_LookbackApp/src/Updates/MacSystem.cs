@@ -134,9 +134,12 @@ internal sealed class MacSystem : IDaemonSystem
         }
         // Espera-se o pedido: uma reabertura que não chega a arrancar tem de ser contada, não engolida.
         using var request = Process.Start(start) ?? throw new InvalidOperationException("launchctl não arrancou");
-        // The wait is capped at 30 seconds; past that the method returns without checking whether
-        // launchctl has finished.
-        request.WaitForExit(30_000);
+        // The wait is capped at 30 seconds; a request still running then, or one that failed,
+        // is reported to the caller.
+        if (!request.WaitForExit(30_000))
+            throw new TimeoutException("launchctl não acabou em 30 segundos");
+        if (request.ExitCode != 0)
+            throw new InvalidOperationException($"launchctl terminou com o código {request.ExitCode}");
     }
 
     internal static IReadOnlyList<string> ReopenCommand(int user, string bundle,
