@@ -1,5 +1,7 @@
+using System.Net;
 using System.Text.Json;
 using Lookback.Api;
+using Lookback.Core.Backup;
 using Lookback.Tests.Api;
 using MailKit;
 using MailKit.Net.Imap;
@@ -126,7 +128,7 @@ public sealed class CloudFlowTests
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
             Refuse && request.Method == HttpMethod.Patch
-                ? Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.BadRequest) { Content = new StringContent("{}") })
+                ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadRequest) { Content = new StringContent("{}") })
                 : base.SendAsync(request, ct);
     }
 
@@ -146,13 +148,13 @@ public sealed class CloudFlowTests
             name = "Nuvem", kind, encrypt = false, flowId = await SignIn(api, store, NewUser()),
         });
         var target = api.Services.WithConfig(c => c.GetBackupTarget(Str(t, "id")))!;
-        var settings = Lookback.Core.Backup.BackupSettings.FromJson(target.SettingsJson);
+        var settings = BackupSettings.FromJson(target.SettingsJson);
         var secret = Backups.SecretFor(api.Services, kind, target.Id)!;
         var http = new RenameRefused();
         using var client = new HttpClient(http);
         await using var drive = kind == "gdrive"
-            ? await Lookback.Core.Backup.GoogleDriveBackupProvider.ConnectAsync(settings, secret, null, api.Services.GoogleAuth, client, null, default)
-            : await Lookback.Core.Backup.OneDriveBackupProvider.ConnectAsync(settings, secret, null, api.Services.OneDriveAuth, client, null, default);
+            ? await GoogleDriveBackupProvider.ConnectAsync(settings, secret, null, api.Services.GoogleAuth, client, null, default)
+            : await OneDriveBackupProvider.ConnectAsync(settings, secret, null, api.Services.OneDriveAuth, client, null, default);
         byte[] before = [1, 2, 3], after = [4, 5, 6, 7];
         await drive.UploadAsync("copia.lkb", new MemoryStream(before), default);
 

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Text;
 using Lookback.Core.Export;
+using MimeKit;
 using Xunit;
 
 namespace Lookback.Tests.Export;
@@ -175,10 +176,10 @@ public sealed class ExportTests : IDisposable
     [Fact]
     public void Outlook_mail_keeps_inline_images_beside_the_attachments()
     {
-        var body = new MimeKit.BodyBuilder { HtmlBody = "<p>Olá <img src=\"cid:logo@exemplo\"></p>" };
+        var body = new BodyBuilder { HtmlBody = "<p>Olá <img src=\"cid:logo@exemplo\"></p>" };
         body.LinkedResources.Add("logo.png", new byte[] { 137, 80, 78, 71 }).ContentId = "logo@exemplo";
         body.Attachments.Add("fatura.pdf", "pdf"u8.ToArray());
-        var message = new MimeKit.MimeMessage { Subject = "Com imagem", Body = body.ToMessageBody() };
+        var message = new MimeMessage { Subject = "Com imagem", Body = body.ToMessageBody() };
         using var eml = new MemoryStream();
         message.WriteTo(eml);
 
