@@ -146,8 +146,13 @@ public sealed class ApiTests
         // Paused between blocks: the job parks until resumed.
         var paused = await api.Call("POST", $"/api/jobs/{Str(started, "jobId")}/pause");
         Assert.True(paused.GetProperty("progress").GetProperty("paused").GetBoolean());
-        await Task.Delay(500);
-        var still = await api.Call("GET", $"/api/jobs/{Str(started, "jobId")}");
+        // It parks at the first block boundary, which a slow connection may take a while to reach.
+        JsonElement still = default;
+        for (var i = 0; i < 100 && !still.ToString().Contains("Em pausa"); i++)
+        {
+            await Task.Delay(100);
+            still = await api.Call("GET", $"/api/jobs/{Str(started, "jobId")}");
+        }
         Assert.Equal("running", Str(still, "state"));
         Assert.Contains(still.GetProperty("progress").GetProperty("log").EnumerateArray(), l => Str(l, "text") == "Em pausa");
         await api.Call("POST", $"/api/jobs/{Str(started, "jobId")}/resume");
