@@ -40,11 +40,11 @@ public static class ServiceClient
       // The newline ends the request line; ReadLineAsync on the other end needs it. The serialized
       // JSON must not contain a raw newline itself.
       await pipe.WriteAsync(Encoding.UTF8.GetBytes(ServiceProtocol.Line(request, UpdatesJson.Default.ServiceRequest) + "\n"), timeout.Token).ConfigureAwait(false);
-      var ok = ServiceProtocol.Read(await ServiceProtocol.ReadLineAsync(pipe, timeout.Token).ConfigureAwait(false), UpdatesJson.Default.ServiceResponse);
-      if (ok is null) return null; // no answer, or an unreadable one
+      var first = ServiceProtocol.Read(await ServiceProtocol.ReadLineAsync(pipe, timeout.Token).ConfigureAwait(false), UpdatesJson.Default.ServiceResponse);
+      if (first is null) return null; // no answer, or an unreadable one
       // A declined request returns before any installer bytes are sent, so the service never reads
       // a file it refused.
-      if (!ok.Ok) return ok;       // declined, final
+      if (!first.Ok) return first; // declined, final
 
       // The installer goes next, and then the service's answer, on the same pipe.
       var file = new FileStream(installer, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, FileOptions.Asynchronous);
