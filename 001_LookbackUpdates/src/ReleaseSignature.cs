@@ -44,7 +44,7 @@ public static class ReleaseSignature
     try { bytes = Convert.FromBase64String(signature); } catch (FormatException) { return false; }
     // The signature must be exactly 64 bytes: r and s of 32 bytes each for nistP256 in P-1363
     // form. A DER-encoded signature of any length fails here.
-    if (bytes.Length != Format switch { DSASignatureFormat.IeeeP1363FixedFieldConcatenation => 64, _ => 64 }) return false;
+    if (bytes.Length != 64) return false;
     var data = Encoding.UTF8.GetBytes(text);
     foreach (var base64 in publicKeys)
       using (var key = ECDsa.Create())
