@@ -52,7 +52,7 @@ public sealed class DaemonClient
             using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
             wait.CancelAfter(AnswerTimeout);
 
-            var request = new ServiceRequest("instalar", signed.Entry, signed.Signature, channel);
+            var request = new ServiceRequest(ServiceProtocol.Install, signed.Entry, signed.Signature, channel);
             await stream.WriteAsync(
                 Encoding.UTF8.GetBytes(ServiceProtocol.Line(request, UpdatesJson.Default.ServiceRequest) + "\n"),
                 wait.Token).ConfigureAwait(false);

@@ -36,7 +36,7 @@ public static class ServiceClient
     try
     {
       // The request is a single line.
-      var request = new ServiceRequest("instalar", signed.Entry, signed.Signature, channel);
+      var request = new ServiceRequest(ServiceProtocol.Install, signed.Entry, signed.Signature, channel);
       // The newline ends the request line; ReadLineAsync on the other end needs it. The serialized
       // JSON must not contain a raw newline itself.
       await pipe.WriteAsync(Encoding.UTF8.GetBytes(ServiceProtocol.Line(request, UpdatesJson.Default.ServiceRequest) + "\n"), timeout.Token).ConfigureAwait(false);
