@@ -27,7 +27,7 @@ internal static class Program
     private static int Main(string[] args)
     {
         // macOS: o serviço de fundo arranca esta aplicação com "--servico".
-        if (OperatingSystem.IsMacOS() && args.FirstOrDefault() == "--servico")
+        if (OperatingSystem.IsMacOS() && args.FirstOrDefault() == MacService.Argument)
         {
             // The service path returns before any argument parsing or data-folder creation.
             return MacDaemon.Run();
@@ -249,7 +249,7 @@ internal static class Program
         {
             // A service that hangs longer than 10 s is treated as "no install underway".
             using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var reply = installer.AskAsync("estado", cancel.Token).GetAwaiter().GetResult();
+            var reply = installer.AskAsync(ServiceProtocol.State, cancel.Token).GetAwaiter().GetResult();
             return reply?.Installing;
         }
         catch

@@ -11,13 +11,13 @@ internal static class MacFolders
     /// </summary>
     public static string Prepare()
     {
-        Ensure("/Library/Application Support/Lookback", UnixFileMode.OtherExecute | UnixFileMode.OtherRead
+        Ensure(MacService.Folder, UnixFileMode.OtherExecute | UnixFileMode.OtherRead
             | UnixFileMode.GroupExecute | UnixFileMode.GroupRead | UnixFileMode.UserExecute
             | UnixFileMode.UserWrite | UnixFileMode.UserRead);
         // The working folder sits inside the shared folder, so the shared folder must be checked
         // and created first; its mode lets every user read and enter it, while the working folder
         // gets owner-only access.
-        var work = Path.Combine("/Library/Application Support/Lookback", "servico");
+        var work = Path.Combine(MacService.Folder, "servico");
         Ensure(work, UnixFileMode.UserExecute | UnixFileMode.UserWrite | UnixFileMode.UserRead);
         return work;
     }

@@ -164,7 +164,7 @@ internal sealed class MacSystem : IDaemonSystem
         UseShellExecute = false,
         // Os dois segundos ficam à conta do sh antes de o launchctl reiniciar o serviço.
         ArgumentList = { "-c", "sleep 2; exec /bin/launchctl kickstart \"system/$1\"", "sh",
-            "pt.evlato.lookback.atualizacoes" },
+            MacService.Label },
     };
 
     public Version? VersionOf(string executable) => VersionBeside(executable);
@@ -187,7 +187,7 @@ internal sealed class MacSystem : IDaemonSystem
         }
     }
 
-    public bool TestChannelAllowed() => File.Exists("/Library/Application Support/Lookback/canal-teste");
+    public bool TestChannelAllowed() => File.Exists(MacService.TestChannelFile);
 
     public Task Delay(TimeSpan time, CancellationToken ct) => Task.Delay(time, ct);
 
