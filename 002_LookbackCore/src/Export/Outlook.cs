@@ -157,8 +157,8 @@ internal sealed class RegistryOutlookProbe : IOutlookProbe
         // An unquoted command is cut just after the first ".exe", dropping any arguments:
         // "C:\Office\OUTLOOK.EXE /automation" gives "C:\Office\OUTLOOK.EXE". Without ".exe" the
         // whole trimmed command is returned.
-        var space = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-        return space > 0 ? command.Substring(0, space + 4) : command;
+        var exeAt = command.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+        return exeAt > 0 ? command.Substring(0, exeAt + 4) : command;
     }
 
     public bool FileExists(string path) => File.Exists(path);
