@@ -12,7 +12,7 @@ using Lookback.Core.Restore;
 /// </remarks>
 internal sealed class ComOutlookSession : IOutlookSession, IDisposable
 {
-    private const string Tag = "http://schemas.microsoft.com/mapi/proptag/0x";
+    private const string PropTagPrefix = "http://schemas.microsoft.com/mapi/proptag/0x";
     private const int OlStoreUnicode = 3;
     private const int OlMailItem = 0;
     private const int OlByValue = 1;
@@ -170,7 +170,7 @@ internal sealed class ComOutlookSession : IOutlookSession, IDisposable
     {
         try
         {
-            item.PropertyAccessor.SetProperty(Tag + tag, value);
+            item.PropertyAccessor.SetProperty(PropTagPrefix + tag, value);
         }
         catch (COMException)
         {
@@ -200,8 +200,8 @@ internal sealed class ComOutlookSession : IOutlookSession, IDisposable
         {
             try
             {
-                att.PropertyAccessor.SetProperty(Tag + "3712001F", a.ContentId);
-                att.PropertyAccessor.SetProperty(Tag + "7FFE000B", true);
+                att.PropertyAccessor.SetProperty(PropTagPrefix + "3712001F", a.ContentId);
+                att.PropertyAccessor.SetProperty(PropTagPrefix + "7FFE000B", true);
             }
             catch (COMException)
             {
