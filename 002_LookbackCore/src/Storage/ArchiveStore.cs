@@ -320,7 +320,7 @@ public sealed class ArchiveStore : IArchiveStore, IDisposable
     /// <summary>Recria todo o índice FTS5 a partir dos blobs Zstd, na mesma transação. Serve para
     /// reparar um índice incompleto. Retorna quantas mensagens foram indexadas.</summary>
     public int RebuildIndex(IProgress<(int Done, int Total)>? progress = null,
-        System.Threading.CancellationToken ct = default)
+        CancellationToken ct = default)
     {
         // The id list is read before the transaction opens, and each blob is then read and parsed
         // inside it. If cancellation or a parse failure hits midway, the rollback restores the
@@ -486,7 +486,7 @@ public sealed class ArchiveStore : IArchiveStore, IDisposable
         return Delete(purge);
     }
 
-    public IReadOnlyList<long> VerifyAll(IProgress<int>? progress = null, System.Threading.CancellationToken ct = default)
+    public IReadOnlyList<long> VerifyAll(IProgress<int>? progress = null, CancellationToken ct = default)
     {
         var rows = _db.Query("SELECT id, sha256 FROM messages ORDER BY id", static r => (id: r.GetInt64(0), sha: r.GetString(1)));
         var bad = new List<long>();
