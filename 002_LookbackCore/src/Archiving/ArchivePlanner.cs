@@ -13,7 +13,7 @@ public sealed record PlanFolder(
     int ToDelete = 0);
 
 /// <summary>
-/// NA-29 / NA-30: o que o arquivamento FARIA, coletado sem gravar nada —
+/// O que o arquivamento FARIA, coletado sem gravar nada —
 /// nem no arquivo, nem no servidor. Uma pasta inteira falhar vira aviso,
 /// não aborta o plano.
 /// </summary>
@@ -22,7 +22,7 @@ public sealed class ArchivePlan
     public List<PlanFolder> Folders { get; } = new();
     public List<string> Warnings { get; } = new();
 
-    /// <summary>NA-8: se o servidor apaga mensagens uma a uma.</summary>
+    /// <summary>Se o servidor apaga mensagens uma a uma.</summary>
     public bool SupportsSafeDelete { get; init; }
 
     public int TotalConsidered => Folders.Sum(f => f.Considered);
@@ -115,7 +115,7 @@ public static class ArchivePlanner
     }
 
     /// <summary>
-    /// NA-23: os anos cobertos pelas mensagens elegíveis, em ordem crescente.
+    /// Os anos cobertos pelas mensagens elegíveis, em ordem crescente.
     /// </summary>
     public static async Task<IReadOnlyList<int>> EligibleYearsAsync(
         IMailServer server, ArchiveJob job, CancellationToken ct = default)

@@ -14,6 +14,6 @@ public sealed record ArchiveProgress(
     int Copied,
     int Deleted,
     int Failed,
-    // NA-16: o commit deste bloco só gravou o que havia — o arquivo ficou atrás do servidor.
+    // O commit deste bloco só gravou o que havia — o arquivo ficou atrás do servidor.
     bool Partial = false,
     bool Working = false);

@@ -3,7 +3,7 @@ namespace Lookback.Core.Mail;
 public interface IMailServer : IAsyncDisposable
 {
     /// <summary>
-    /// NA-8: o servidor apaga UMA mensagem por vez (UID EXPUNGE)?
+    /// O servidor apaga UMA mensagem por vez (UID EXPUNGE)?
     /// </summary>
     bool SupportsSafeDelete { get; }
 
@@ -33,24 +33,24 @@ public interface IMailServer : IAsyncDisposable
     Task DeleteAsync(string folderPath, IReadOnlyList<uint> uids, CancellationToken ct);
 
     /// <summary>
-    /// NA-21: mandar para a Lixeira, ou apagar de uma vez.
+    /// Mandar para a Lixeira, ou apagar de uma vez.
     /// </summary>
     Task<TrashOutcome> TrashAsync(
         string folderPath, IReadOnlyList<uint> uids, bool permanent, CancellationToken ct);
 
     /// <summary>
-    /// NA-9: garante que a pasta de restauração exista antes do APPEND.
+    /// Garante que a pasta de restauração exista antes do APPEND.
     /// </summary>
     Task EnsureFolderAsync(string folderPath, string delimiter, CancellationToken ct);
 
     /// <summary>
-    /// NA-9: grava uma mensagem de volta na pasta.
+    /// Grava uma mensagem de volta na pasta.
     /// </summary>
     Task<AppendedMessage> AppendAsync(
         string folderPath, byte[] raw, string flags, DateTimeOffset internalDate, CancellationToken ct);
 }
 
-/// <summary>NA-21: para onde as mensagens foram de fato.</summary>
+/// <summary>Para onde as mensagens foram de fato.</summary>
 public enum TrashOutcome
 {
     /// <summary>Há Lixeira: a mensagem passou por ela.</summary>

@@ -28,7 +28,7 @@ public interface IArchiveStore
     IReadOnlyList<long> AddBatch(IReadOnlyList<NewMessage> messages);
 
     /// <summary>
-    /// NA-13: o hash confere com o gravado?
+    /// O hash confere com o gravado?
     /// </summary>
     bool VerifyStored(long id, string expectedSha256);
 }
