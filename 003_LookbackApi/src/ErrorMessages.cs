@@ -46,7 +46,7 @@ public static class ErrorMessages
             "Não foi possível iniciar a sessão Microsoft: " + mce.Message,
 
         // SSH / SFTP
-        Renci.SshNet.Common.SshAuthenticationException =>
+        SshAuthenticationException =>
             "O servidor SFTP recusou o utilizador ou a palavra-passe.",
         SshConnectionException =>
             "Não foi possível estabelecer a ligação SFTP: " + ex.Message,
@@ -72,7 +72,7 @@ public static class ErrorMessages
     /// </summary>
     public static bool IsAuthFailure(Exception ex) => ex switch
     {
-        MailKit.Security.AuthenticationException => true,
+        AuthenticationException => true,
         MsalUiRequiredException => true,
         AggregateException agg when agg.InnerException is { } inner => IsAuthFailure(inner),
         _ => ex.InnerException is not null && !ReferenceEquals(ex.InnerException, ex) && IsAuthFailure(ex.InnerException),
