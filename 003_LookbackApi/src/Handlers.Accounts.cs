@@ -64,7 +64,7 @@ internal static partial class Endpoints
             var kind = Clean(i.Kind)?.ToLowerInvariant() ?? "imap";
             M365SignInResult? m365 = IsM365(kind) ? M365Result(s, i.FlowId) : null;
             var acc = m365 is not null
-                ? s.WithConfig(c => c.AddAccount(name, kind, "outlook.office365.com", 993, "ssl", m365.Username, path))
+                ? s.WithConfig(c => c.AddAccount(name, kind, MsalM365Auth.ImapHost, MsalM365Auth.ImapPort, "ssl", m365.Username, path))
                 : s.WithConfig(c => c.AddAccount(name, kind, Clean(i.Host) ?? string.Empty, i.Port,
                     Clean(i.Security) ?? "auto", Clean(i.Username) ?? string.Empty, path));
 
