@@ -96,7 +96,7 @@ public sealed class ApiOptions
 
     /// <summary>
     /// The background update check is on — the "Atualizar automaticamente" preference.
-    /// This is deliberately separate from the first-run question (the *Primeira Vez* §5.4):
+    /// This is deliberately separate from the first-run question:
     /// if it were the same thing, a user who declined the question could not turn the
     /// check on here.
     /// </summary>
