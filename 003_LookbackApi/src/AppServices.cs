@@ -76,7 +76,7 @@ public sealed class AppServices : IDisposable
 
     /// <summary>The Azure app-registration client id used for Exchange Online sign-in (MSAL device code).</summary>
     public string? M365ClientId =>
-        Clean(WithConfig(c => c.GetSetting("m365.clientId"))) ??
+        Clean(WithConfig(c => c.GetSetting(M365Accounts.ClientIdSetting))) ??
         Clean(Options.M365ClientId) ??
         Clean(Environment.GetEnvironmentVariable("LOOKBACK_M365_CLIENT_ID"));
 
@@ -384,18 +384,18 @@ public sealed class AppServices : IDisposable
                 // A store passed in by the caller is borrowed and left open. Only a store opened
                 // here is disposed in the finally block.
                 var s = open ?? (own = OpenStore(account, a));
-                var s2 = BuildStats(s);
+                var stats = BuildStats(s);
                 var (wantedIds, indexedMessages) = s.IndexCounts();
                 // The index counts as incomplete whenever the wanted and indexed counts differ.
                 // For example, 120 wanted against 100 indexed.
                 indexIncomplete = wantedIds != indexedMessages;
                 trashed = s.GetStats().Deleted;
-                messages = s2.Messages;
-                rawBytes = s2.RawBytes;
-                storedBytes = s2.StoredBytes;
-                oldest = s2.Oldest;
-                newest = s2.Newest;
-                folders = s2.Folders;
+                messages = stats.Messages;
+                rawBytes = stats.RawBytes;
+                storedBytes = stats.StoredBytes;
+                oldest = stats.Oldest;
+                newest = stats.Newest;
+                folders = stats.Folders;
             }
             catch { /* a broken archive file lists as 0 messages; the sync/export will say more */ }
             finally { own?.Dispose(); }
