@@ -112,7 +112,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
                         CreateOptions options, SMBLibrary.FileAttributes attributes, out FileStatus fileStatus, out NTStatus status)
     {
         object h;
-        status = ((INTFileStore)_store).CreateFile(out h, out fileStatus, path,
+        status = _store.CreateFile(out h, out fileStatus, path,
             access, attributes,
             ShareAccess.Read | ShareAccess.Write | ShareAccess.Delete, // partilha livre: outra máquina pode ver o ficheiro
             disposition, options, null);
@@ -131,7 +131,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
             var h = Open(soFar, AccessMask.GENERIC_READ, CreateDisposition.FILE_OPEN_IF,
                          CreateOptions.FILE_DIRECTORY_FILE, SMBLibrary.FileAttributes.Directory, out _, out var status);
             Check(status, soFar);
-            ((INTFileStore)_store).CloseFile(h);
+            _store.CloseFile(h);
         }
     }
 
@@ -151,7 +151,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
                      CreateOptions.FILE_NON_DIRECTORY_FILE | CreateOptions.FILE_SYNCHRONOUS_IO_ALERT,
                      SMBLibrary.FileAttributes.Normal, out _, out var status);
         Check(status, path);
-        Check(((INTFileStore)_store).GetFileInformation(out var info, h, FileInformationClass.FileStandardInformation), path);
+        Check(_store.GetFileInformation(out var info, h, FileInformationClass.FileStandardInformation), path);
         // This size bounds every later Read in DownloadAsync.
         var length = ((FileStandardInformation)info).EndOfFile;
         return new Handle(_store, h, length);
@@ -164,7 +164,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
         Check(status, dir);
         try
         {
-            var listed = ((INTFileStore)_store).QueryDirectory(out var entries, h, "*", FileInformationClass.FileDirectoryInformation);
+            var listed = _store.QueryDirectory(out var entries, h, "*", FileInformationClass.FileDirectoryInformation);
             // SMBLibrary reads until the server says there is nothing more, so a complete listing
             // ends with STATUS_NO_MORE_FILES.
             if (listed != NTStatus.STATUS_NO_MORE_FILES) Check(listed, dir);
@@ -174,7 +174,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
                     new DateTimeOffset(e.LastWriteTime.ToUniversalTime())))
                 .ToList();
         }
-        finally { ((INTFileStore)_store).CloseFile(h); }
+        finally { _store.CloseFile(h); }
     }
 
     public bool Exists(string path)
@@ -183,7 +183,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
                      SMBLibrary.FileAttributes.Normal, out _, out var status);
         // Any failure status, including access denied, is reported as "does not exist".
         if (status != NTStatus.STATUS_SUCCESS) return false;
-        ((INTFileStore)_store).CloseFile(h);
+        _store.CloseFile(h);
         return true;
     }
 
@@ -196,10 +196,10 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
         {
             // ReplaceIfExists lets a re-upload under the same name replace the previous final
             // file.
-            Check(((INTFileStore)_store).SetFileInformation(h,
+            Check(_store.SetFileInformation(h,
                 new FileRenameInformationType2 { FileName = to, ReplaceIfExists = true }), to);
         }
-        finally { ((INTFileStore)_store).CloseFile(h); }
+        finally { _store.CloseFile(h); }
     }
 
     public void Delete(string path)
@@ -215,10 +215,10 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
         {
             // The file is marked for deletion; the server removes it when the handle below is
             // closed.
-            Check(((INTFileStore)_store).SetFileInformation(h,
+            Check(_store.SetFileInformation(h,
                 new FileDispositionInformation { DeletePending = true }), path);
         }
-        finally { ((INTFileStore)_store).CloseFile(h); }
+        finally { _store.CloseFile(h); }
     }
 
     public void Dispose()
@@ -248,7 +248,7 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
         {
             // The server may return fewer bytes than count; the caller advances by the returned
             // length.
-            Check(((INTFileStore)_store).ReadFile(out var data, _h, offset, count));
+            Check(_store.ReadFile(out var data, _h, offset, count));
             Array.Copy(data, buffer, data.Length);
             return data.Length;
         }
@@ -258,12 +258,12 @@ internal sealed class SmbLibraryShareClient : ISmbShareClient
             // The buffer is copied only for a partial last chunk, because WriteFile takes the
             // whole array.
             var data = count == buffer.Length ? buffer : buffer.AsSpan(0, count).ToArray();
-            Check(((INTFileStore)_store).WriteFile(out int written, _h, offset, data));
+            Check(_store.WriteFile(out int written, _h, offset, data));
             // A short write is treated as an error rather than retried.
             if (written != count)
                 throw new SmbBackupException("O servidor não aceitou todos os dados enviados.");
         }
 
-        public void Dispose() => ((INTFileStore)_store).CloseFile(_h);
+        public void Dispose() => _store.CloseFile(_h);
     }
 }
