@@ -157,10 +157,9 @@ public sealed class SftpBackupProvider : IBackupProvider
         try
         {
             _client.UploadFile(data, part, canOverride: true);
-            var id = Remote(name);
             // The existing final file is removed first so the rename does not run into it.
-            if (_client.Exists(id)) { _client.DeleteFile(id); previousGone = true; }
-            _client.RenameFile(part, id);
+            if (_client.Exists(final)) { _client.DeleteFile(final); previousGone = true; }
+            _client.RenameFile(part, final);
         }
         catch
         {
