@@ -29,7 +29,7 @@ public static class BackupService
     /// <summary>
     /// Formato atual: "{conta}__{arquivo}__YYYYMMDD-HHMMss.arquivo.db".
     /// </summary>
-    private static readonly Regex AnyPattern = new(
+    private static readonly Regex CurrentPattern = new(
         "^(?<acc>.+?)__(?<arc>.+?)__(?<ts>\\d{8}-\\d{6})" + Regex.Escape(FileSuffix) + "(?<enc>" + Regex.Escape(".lkb") + ")?$",
         RegexOptions.CultureInvariant);
     /// <summary>Formato antigo: "{conta}_YYYYMMDD-HHMMss.arquivo.db".</summary>
@@ -57,7 +57,7 @@ public static class BackupService
     {
         var invalid = Path.GetInvalidFileNameChars();
         // Runs of "_" collapse into one, so "a__b" becomes "a_b". Without this, an account or
-        // archive name could contain the "__" separator and AnyPattern would split it wrongly.
+        // archive name could contain the "__" separator and CurrentPattern would split it wrongly.
         var safe = Regex.Replace(new string(name.Select(ch =>
             Array.IndexOf(invalid, ch) >= 0 ? '_' : ch).ToArray()), "_{2,}", "_")
             .Trim().Trim('_').TrimEnd('.', ' ');
@@ -103,9 +103,9 @@ public static class BackupService
         var list = new List<BackupEntry>();
         foreach (var f in files)
         {
-            // AnyPattern is tried first because a current-format name would also match
+            // CurrentPattern is tried first because a current-format name would also match
             // LegacyPattern, whose greedy account group would swallow "conta__arquivo_".
-            var m = AnyPattern.Match(f.Name);
+            var m = CurrentPattern.Match(f.Name);
             string archive = "";
             if (m.Success)
             {
