@@ -282,7 +282,7 @@ public static class BackupService
             progress?.Report(new BackupProgress(label, "A criar a cópia consistente", index, total));
             // The live database is opened only to read the fingerprint and take the snapshot. The
             // using block closes it before the copy is checked and sent.
-            using (var store = Storage.ArchiveStore.Open(src.ArchivePath, false, 9, src.AccountName, true))
+            using (var store = ArchiveStore.Open(src.ArchivePath, false, 9, src.AccountName, true))
             {
                 if (state != null && src.Key != null)
                 {
@@ -307,7 +307,7 @@ public static class BackupService
             }
 
             // 2) Verificar a integridade da cópia antes de a enviar.
-            using (var copy = Storage.ArchiveStore.Open(snapshot, false, 9, null, true))
+            using (var copy = ArchiveStore.Open(snapshot, false, 9, null, true))
             {
                 // Anything other than exactly "ok" aborts the copy before upload, so a damaged
                 // snapshot never replaces older good copies.
@@ -604,7 +604,7 @@ public static class BackupService
             command.CommandText = "PRAGMA integrity_check";
             return Convert.ToString(command.ExecuteScalar(), CultureInfo.InvariantCulture) ?? "desconhecido";
         }
-        using var check = Storage.ArchiveStore.Open(path, false, 9, null, true);
+        using var check = ArchiveStore.Open(path, false, 9, null, true);
         return check.IntegrityCheck();
     }
 
