@@ -263,8 +263,7 @@ public static class BackupService
         Dictionary<string, long>? existing, CancellationToken ct)
     {
         var encrypted = passphrase != null;
-        var id = Guid.NewGuid().ToString("N");
-        var snapshot  = Path.Combine(tempDir, id + ".db");
+        var snapshot  = Path.Combine(tempDir, Guid.NewGuid().ToString("N") + ".db");
         var cipher = snapshot + ".lkb";
 
         var label = Label(src.AccountName, src.ArchiveName);
