@@ -264,7 +264,7 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
     private async Task<Uri> StartSession(string partName, CancellationToken ct)
     {
         using var resp = await _cloud.SendAsync(() => Json(HttpMethod.Post,
-            "https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable&fields=id,size,md5Checksum",
+            Upload + "?uploadType=resumable&fields=id,size,md5Checksum",
             new { name = partName, parents = new[] { _folderId } }), ct);
         // The resumable session URL arrives only in the Location header; every chunk is PUT to it.
         return resp.Headers.Location
