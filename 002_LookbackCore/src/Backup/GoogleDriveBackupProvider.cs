@@ -281,10 +281,9 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
         for (; ; )
         {
             int n = await ReadFull(data, buf, ct);
-            long? remaining = total;
-            long? thisEnd = remaining is null
+            long? thisEnd = total is null
                 ? (n < buf.Length ? offset + n : null)
-                : remaining;
+                : total;
             bool final = thisEnd is not null && offset + n >= thisEnd;
             md5.AppendData(buf, 0, n);
 
