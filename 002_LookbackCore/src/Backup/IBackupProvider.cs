@@ -1,7 +1,7 @@
 namespace Lookback.Core.Backup;
 
 /// <summary>
-/// NA-20: um destino de backup. A decisão do que enviar fica no motor;
+/// Um destino de backup. A decisão do que enviar fica no motor;
 /// o provedor só move arquivos.
 /// </summary>
 public interface IBackupProvider : IAsyncDisposable

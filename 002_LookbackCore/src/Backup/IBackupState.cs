@@ -1,7 +1,7 @@
 namespace Lookback.Core.Backup;
 
 /// <summary>
-/// NA-20: quais arquivos de origem já têm cópia em cada destino, com a
+/// Quais arquivos de origem já têm cópia em cada destino, com a
 /// impressão digital de quando foram enviados.
 /// </summary>
 public interface IBackupState
