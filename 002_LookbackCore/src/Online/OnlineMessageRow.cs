@@ -3,8 +3,8 @@ using System;
 namespace Lookback.Core.Online;
 
 /// <summary>
-/// Индексируемая строка письма в онлайн-кэше.
-/// Тела писем здесь НЕ хранятся — только имя папки и UID (тонкий слой).
+/// Linha indexada de uma mensagem na cache online.
+/// Os corpos das mensagens NÃO ficam aqui — só o nome da pasta e o UID (camada fina).
 /// </summary>
 public sealed record OnlineMessageRow(
     string Folder,

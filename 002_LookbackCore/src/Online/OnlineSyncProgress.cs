@@ -1,6 +1,6 @@
 namespace Lookback.Core.Online;
 
-/// <summary>Прогресс фоновой синхронизации кэша: текущая папка и счётчик обработанных папок.</summary>
+/// <summary>Progresso da sincronização da cache em segundo plano: a pasta atual e quantas pastas já foram tratadas.</summary>
 public sealed record OnlineSyncProgress(
     string Folder,
     int FoldersDone,

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Lookback.Core.Online;
 
-/// <summary>Итог синхронизации индекса: сколько писем добавлено/удалено, обновлены флаги.</summary>
+/// <summary>Resultado da sincronização do índice: quantas mensagens foram acrescentadas/removidas, flags atualizadas.</summary>
 public sealed class OnlineSyncReport
 {
     /// <summary>
@@ -13,7 +13,7 @@ public sealed class OnlineSyncReport
     public int Removed { get; set; }
     public int FlagsUpdated { get; set; }
 
-    /// <summary>Папки, чей индекс пришлось перестроить с нуля (UIDVALIDITY сменился).</summary>
+    /// <summary>Pastas cujo índice teve de ser refeito de raiz (a UIDVALIDITY mudou).</summary>
     public List<string> Reset { get; } = new();
 
     /// <summary>
