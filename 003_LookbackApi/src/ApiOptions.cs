@@ -147,5 +147,5 @@ public sealed class ApiException : Exception
     public ApiException(int status, string message) : base(message) => Status = status;
 }
 
-/// <summary>Error envelope returned with every non-2xx response (the spec's ErrorBody).</summary>
+/// <summary>Error envelope returned with every non-2xx response.</summary>
 public sealed record ErrorBody(string Error);

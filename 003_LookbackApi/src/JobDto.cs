@@ -7,8 +7,8 @@ namespace Lookback.Api;
 public sealed record JobDto(
     string Id,
     string AccountId,
-    string Kind, // scan | clean | restore | account
-    string State, // queued | running | done | failed | stopped
+    string Kind, // archive | plan | sync | restore | export | snapshot | verify | backup | backup-restore
+    string State, // running | completed | failed | cancelled
     DateTimeOffset StartedAt,
     DateTimeOffset? FinishedAt,
     JobProgressDto Progress,
