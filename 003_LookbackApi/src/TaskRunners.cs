@@ -433,13 +433,13 @@ internal static class TaskRunners
         if (folder is not null)
         {
             var store = StoreOf(set, folder.ArchiveId);
-            var criteria2 = new SearchCriteria
+            var folderCriteria = new SearchCriteria
             {
                 Folder = IsAllFolders(folder) ? null : folder.Path.Trim(),
                 Skip = 0,
                 Take = int.MaxValue,
             };
-            return [.. store.FindIds(criteria2).Select(id => new ArchivedRef(store, id))];
+            return [.. store.FindIds(folderCriteria).Select(id => new ArchivedRef(store, id))];
         }
         if (criteria is not null)
         {
@@ -451,7 +451,7 @@ internal static class TaskRunners
             // Without an id and with no open archives, the result is simply empty.
             if (targets.Count == 0 && !string.IsNullOrWhiteSpace(criteria.ArchiveId))
                 throw new ApiException(404, "O arquivo de origem não existe ou o ficheiro falta.");
-            return [.. MultiArchiveSearch.FindAll(targets, crit).Select(h => new ArchivedRef(h.Item1.Store, h.Item2))];
+            return [.. MultiArchiveSearch.FindAll(targets, crit).Select(h => new ArchivedRef(h.Archive.Store, h.Id))];
         }
         throw new ApiException(400, "Indique as mensagens de origem (items, criteria ou folder).");
     }
@@ -513,13 +513,13 @@ internal static class TaskRunners
     internal static void CheckSource(long[]? ids, SourceItemInput[]? items, CriteriaInput? criteria,
         SourceFolderInput? folder)
     {
-        var asks = ids is { Length: > 0 };
+        var hasIds = ids is { Length: > 0 };
         // When ids are given they take precedence, just as in ResolveSources, so other sources
         // sent alongside them are not counted as a conflict.
-        var anyGiven = (items is { Length: > 0 } ? 1 : 0) + (criteria is not null ? 1 : 0) + (folder is not null ? 1 : 0);
-        if (!asks && anyGiven == 0)
+        var otherSources = (items is { Length: > 0 } ? 1 : 0) + (criteria is not null ? 1 : 0) + (folder is not null ? 1 : 0);
+        if (!hasIds && otherSources == 0)
             throw new ApiException(400, "Indique as mensagens de origem: items, criteria ou folder.");
-        if (!asks && anyGiven > 1)
+        if (!hasIds && otherSources > 1)
             throw new ApiException(400, "Indique só uma origem: items, criteria ou folder.");
     }
 
