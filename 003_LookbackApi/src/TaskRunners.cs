@@ -559,10 +559,10 @@ internal static class TaskRunners
         var progress = new InlineProgress<int>(n => job.SetPhase("A exportar mensagens…", done: n, total: sources.Count));
         // O cancelamento é verificado a cada mensagem.
         var messages = sources.Select(r => { ct.ThrowIfCancellationRequested(); return r; });
-        var folders = IsAllFolders(req.Folder);
+        var wholeArchive = IsAllFolders(req.Folder);
         // Exporting a whole archive always keeps the folder structure, whatever KeepStructure
         // says.
-        var structured = (req.KeepStructure ?? true) || folders;
+        var structured = (req.KeepStructure ?? true) || wholeArchive;
         int n;
         if (format == "eml" && req.Zip)
             n = EmlExporter.ExportZip(messages, outPath, structured, progress);
@@ -572,7 +572,7 @@ internal static class TaskRunners
             n = (req.Method ?? "internal").Trim().ToLowerInvariant() == "outlook"
                 ? ExportViaOutlook(s, messages, outPath, progress)
                 : PstExporter.ExportInternal(messages, outPath, progress);
-        else if (folders)
+        else if (wholeArchive)
         {
             // Arquivo inteiro: um ficheiro MBOX por pasta.
             var archive = CheckFolderSource(s, acc, req.Folder)!;
@@ -583,13 +583,12 @@ internal static class TaskRunners
             // Um só ficheiro MBOX; se a exportação falhar, não fica um ficheiro a meio.
             var dir = Path.GetDirectoryName(outPath);
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            int written;
             try
             {
                 // The stream is disposed when the try block exits, before the catch tries to
                 // delete the partial file.
                 using var stream = File.Create(outPath);
-                written = MboxExporter.Export(messages, stream, progress);
+                n = MboxExporter.Export(messages, stream, progress);
             }
             catch
             {
@@ -598,7 +597,6 @@ internal static class TaskRunners
                 try { File.Delete(outPath); } catch { /* sem o ficheiro a meio se for possível */ }
                 throw;
             }
-            n = written;
         }
         return Task.FromResult<object>(new ExportResultDto(n, outPath));
     }
@@ -643,8 +641,7 @@ internal static class TaskRunners
         var bad = store.VerifyAll(progress, ct);
         // The archive is reported as fine only when the file integrity check returns "ok" and no
         // message failed verification.
-        var dto = new VerifyResultDto(integrity, total, [.. bad], bad.Count == 0 && integrity == "ok");
-        return Task.FromResult<object>(dto);
+        return Task.FromResult<object>(new VerifyResultDto(integrity, total, [.. bad], bad.Count == 0 && integrity == "ok"));
     }
 
     /// <summary>Copia o ficheiro do arquivo para o caminho escolhido.</summary>
