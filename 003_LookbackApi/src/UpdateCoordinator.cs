@@ -138,11 +138,11 @@ public sealed class UpdateCoordinator : IDisposable
             await Task.Delay(FirstCheck, stop).ConfigureAwait(false);
             while (!stop.IsCancellationRequested)
             {
-                var ok = await CheckCoreAsync(manual: false).ConfigureAwait(false);
+                var status = await CheckCoreAsync(manual: false).ConfigureAwait(false);
                 // Unreachable waits 15 minutes before the next look, anything else an hour; a null
                 // status counts as a normal wait.
                 var until = DateTimeOffset.UtcNow
-                    + (ok == CheckStatus.Unreachable ? CheckOffline : CheckEvery);
+                    + (status == CheckStatus.Unreachable ? CheckOffline : CheckEvery);
 
                 // While waiting for the next look, the client still watches for a
                 // pending mandatory version.
