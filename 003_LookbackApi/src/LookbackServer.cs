@@ -67,7 +67,7 @@ public static class LookbackServer
             {
                 // Reconciling runs on the thread pool so that the ApplicationStarted callbacks and
                 // startup return without waiting for it.
-                System.Threading.Tasks.Task.Run(() => services.BackgroundTask.Reconcile(false));
+                Task.Run(() => services.BackgroundTask.Reconcile(false));
             });
         if (options.EnableScheduler)
             app.Lifetime.ApplicationStarted.Register(services.Scheduler.Start);
