@@ -22,8 +22,8 @@ static class M365Accounts
     public static ImapOptions ToImapOptions(string username, string accessToken)
         => new()
         {
-            Host = "outlook.office365.com",
-            Port = 993,
+            Host = MsalM365Auth.ImapHost,
+            Port = MsalM365Auth.ImapPort,
             Security = SecureSocketOptions.SslOnConnect,
             Username = username,
             OAuthToken = accessToken,
