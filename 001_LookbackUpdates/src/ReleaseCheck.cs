@@ -17,7 +17,7 @@ public static class ReleaseCheck
         if (string.IsNullOrWhiteSpace(text))
             return null;
         var core = text.Trim().Split('+')[0].Split('-')[0];
-        return Version.TryParse(core, out var version) ? Three(version) : null;
+        return Version.TryParse(core, out var version) ? ThreeParts(version) : null;
     }
 
     /// <summary>The version as "X.Y.Z", whatever number of parts it has.</summary>
@@ -48,11 +48,11 @@ public static class ReleaseCheck
             return new(ReleaseStatus.WrongPlatform, entry, $"A versão é para {entry.Platform}, não para {platform}.");
         if (entry.Channel != channel)
             return new(ReleaseStatus.WrongChannel, entry, $"A versão é do canal {entry.Channel}, não do canal {channel}.");
-        if (version <= Three(installed))
+        if (version <= ThreeParts(installed))
             return new(ReleaseStatus.NotNewer, entry, $"A versão {entry.Version} não é mais recente do que a instalada.");
         return new(ReleaseStatus.Valid, entry);
     }
 
     // FileVersion gives "X.Y.Z.0" and Version(1,2,3,0) != Version(1,2,3): compare three parts only.
-    internal static Version Three(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0));
+    internal static Version ThreeParts(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0));
 }

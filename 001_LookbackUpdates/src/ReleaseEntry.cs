@@ -21,7 +21,7 @@ public sealed record ReleaseEntry(
     /// <summary>Whether the installed version must take this release.</summary>
     public bool IsMandatoryFor(Version installed) =>
         Mandatory || (ReleaseCheck.ParseVersion(Minimum) is { } minimum
-                      && ReleaseCheck.Three(installed) < minimum);
+                      && ReleaseCheck.ThreeParts(installed) < minimum);
 }
 
 /// <summary>The signed release history of a channel and platform, newest first.</summary>
