@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace Lookback.App.Updates;
 
 /// <summary>
-/// O que o laçador precisa do sistema, e de mais nada: arrancar e matar processos, pôr alguém a
+/// O que o serviço precisa do sistema, e de mais nada: arrancar e matar processos, pôr alguém a
 /// correr numa sessão e saber a versão de um executável.
 /// </summary>
 internal interface IDaemonSystem

@@ -6,7 +6,7 @@ namespace Lookback.App.Updates;
 internal static class MacFolders
 {
     /// <summary>
-    /// As duas pastas precisam de estar aqui quando a aplicação arranca, antes de mais nada: o laçador
+    /// As duas pastas precisam de estar aqui quando a aplicação arranca, antes de mais nada: o serviço
     /// começa sozinho e ninguém espera por ele.
     /// </summary>
     public static string Prepare()
@@ -26,7 +26,7 @@ internal static class MacFolders
     {
         var info = new DirectoryInfo(folder);
         // `Exists` segue as ligações: uma entrada posta por outro utilizador aponta para um sítio que
-        // não é o nosso e deixava passar a aplicação inteira, com o laçador e as atualizações. Uma
+        // não é o nosso e deixava passar a aplicação inteira, com o serviço e as atualizações. Uma
         // pasta que não é do root é posta de parte da mesma maneira.
         if (info.Exists && (info.LinkTarget is not null || MacService.OwnerOf(folder) != 0))
         {

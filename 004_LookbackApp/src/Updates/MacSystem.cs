@@ -9,7 +9,7 @@ using Lookback.Updates;
 
 namespace Lookback.App.Updates;
 
-/// <summary>Precisamente em Mac para organizar as coisas.</summary>
+/// <summary>O <see cref="IDaemonSystem"/> do macOS.</summary>
 internal sealed class MacSystem : IDaemonSystem
 {
     /// <summary>
