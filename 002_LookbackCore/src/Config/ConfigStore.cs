@@ -310,8 +310,8 @@ public sealed class ConfigStore : IDisposable
             throw new InvalidOperationException($"Já existe um arquivo chamado '{name}' nesta conta.");
         // The duplicate path check is global, not per account: one file cannot be registered under
         // two accounts.
-        if (FindArchiveByPath(path) is { } dup)
-            throw new InvalidOperationException($"Esse ficheiro de arquivo já está registado.");
+        if (FindArchiveByPath(path) is not null)
+            throw new InvalidOperationException("Esse ficheiro de arquivo já está registado.");
         var id = NewId();
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // The insert and the switch of the current archive share one transaction, so a failure

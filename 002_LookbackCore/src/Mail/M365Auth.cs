@@ -67,7 +67,7 @@ public sealed class MsalM365Auth : IM365Auth
     /// <summary>
     /// O serviço pede o token de acesso (renovando em silêncio com o refresh token do
     /// cache). Se a sessão morreu: <see cref="MsalUiRequiredException"/> - fica para o
-    /// <see cref="M365TokenProvider"/> traduzir no estado em que o gestor precisa de voltar.
+    /// chamador traduzir no estado em que o gestor precisa de voltar.
     /// </summary>
     public async Task<M365Token> AcquireTokenAsync(string clientId, string username, string cacheBlob, CancellationToken ct)
     {
