@@ -83,5 +83,5 @@ public sealed record PendingRequest(
     string Version, int Session, int InstallerPid, DateTime InstallerStarted, string Log,
     DateTimeOffset When);
 
-/// <summary>Whether the program is installed and whether it is running.</summary>
+/// <summary>Whether the service is installed and whether it is running.</summary>
 public sealed record ServicePresence(bool Exists, bool Running);
