@@ -19,7 +19,7 @@ public sealed class ConfigStore : IDisposable
     /// </summary>
     public static ConfigStore Open(string filePath)
     {
-        var db = new Storage.Db(filePath, writable: true);
+        var db = new Storage.Db(filePath, create: true);
         try
         {
             var store = new ConfigStore(db);

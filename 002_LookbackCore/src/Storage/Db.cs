@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace Lookback.Core.Storage;
 
 /// <summary>
-/// Fina camada sobre uma ligação SQLite. <c>writable: false</c> abre para leitura e escrita sem criar o
+/// Fina camada sobre uma ligação SQLite. <c>create: false</c> abre para leitura e escrita sem criar o
 /// ficheiro; <c>true</c> cria-o (e à pasta) se faltar. Os parâmetros nulos seguem como NULL, e os
 /// comandos entram sozinhos na transação aberta por <see cref="Begin"/>.
 /// </summary>
@@ -12,9 +12,9 @@ public sealed class Db : IDisposable
     private readonly SqliteConnection _conn;
     private SqliteTransaction? _tx;
 
-    public Db(string path, bool writable)
+    public Db(string path, bool create)
     {
-        if (writable)
+        if (create)
         {
             var dir = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
@@ -22,7 +22,7 @@ public sealed class Db : IDisposable
         var cs = new SqliteConnectionStringBuilder
         {
             DataSource = path,
-            Mode = writable ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
+            Mode = create ? SqliteOpenMode.ReadWriteCreate : SqliteOpenMode.ReadWrite,
             Pooling = false,
         };
         _conn = new SqliteConnection(cs.ToString());
