@@ -1,6 +1,6 @@
 namespace Lookback.Core;
 
-/// <summary>Parameters for <see cref="SearchService.Search"/>.</summary>
+/// <summary>Parameters for <see cref="Storage.ArchiveStore.Search"/>.</summary>
 public sealed record SearchCriteria
 {
     /// <summary>
