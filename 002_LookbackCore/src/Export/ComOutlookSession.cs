@@ -34,15 +34,14 @@ internal sealed class ComOutlookSession : IOutlookSession, IDisposable
 
         try
         {
-            Type program = Type.GetTypeFromProgID("Outlook.Application")
+            Type program = Type.GetTypeFromProgID(OutlookDetector.ProgId)
                 ?? throw new PstExportException(
                     "O Outlook clássico não está instalado neste computador.");
             _app = Activator.CreateInstance(program)
                 ?? throw new PstExportException(
                     "Não foi possível ligar ao Outlook.");
 
-            dynamic app = _app;
-            _ns = app.GetNamespace("MAPI");
+            _ns = _app.GetNamespace("MAPI");
 
             _path = Path.GetFullPath(pstPath);
             // The store type value requests a Unicode data file.
