@@ -317,12 +317,12 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
             string id = doc.RootElement.GetProperty("id").GetString()!;
             // Lowercase hex matches the form Drive reports; the comparison below also ignores
             // case.
-            string local = Convert.ToHexString(md5.GetHashAndReset()).ToLowerInvariant();
+            string localMd5 = Convert.ToHexString(md5.GetHashAndReset()).ToLowerInvariant();
             // A missing size falls back to the local offset, so only a reported size or checksum
             // can fail the check. Without md5Checksum only the size is compared.
-            long remote = doc.RootElement.TryGetProperty("size", out var sv) && long.TryParse(sv.GetString(), out var sz) ? sz : offset;
-            string? md5Rv = doc.RootElement.TryGetProperty("md5Checksum", out var mv) ? mv.GetString() : null;
-            if (remote != offset || (md5Rv is not null && !string.Equals(md5Rv, local, StringComparison.OrdinalIgnoreCase)))
+            long remoteSize = doc.RootElement.TryGetProperty("size", out var sv) && long.TryParse(sv.GetString(), out var sz) ? sz : offset;
+            string? remoteMd5 = doc.RootElement.TryGetProperty("md5Checksum", out var mv) ? mv.GetString() : null;
+            if (remoteSize != offset || (remoteMd5 is not null && !string.Equals(remoteMd5, localMd5, StringComparison.OrdinalIgnoreCase)))
             {
                 // First delete this exact file: cancellation does not apply to this cleanup DELETE.
                 try { using (await _cloud.SendAsync(
@@ -330,7 +330,7 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
                 catch (Exception) { }
                 throw new CloudBackupException("A verificação do ficheiro enviado para o Google Drive falhou (tamanho ou soma de controlo diferentes).");
             }
-            return (id, local, offset);
+            return (id, localMd5, offset);
         }
     }
 
