@@ -307,7 +307,7 @@ public sealed class GoogleDriveBackupProvider : IBackupProvider, IAsyncDisposabl
             offset += n;
 
             if (resp.StatusCode == HttpStatusCode.PermanentRedirect)
-            {   // Resume Sessão: o Drive recebeu até aqui—confirmamos antes do salto seguinte.
+            {   // 308 Resume Incomplete: o Drive recebeu até aqui—confirmamos antes do salto seguinte.
                 // If Drive still asks for more after the chunk that reached the declared end, the
                 // upload cannot complete.
                 if (final) throw new CloudBackupException("O Google Drive não confirmou o fim do envio.");
