@@ -59,7 +59,7 @@ public sealed class ApiOptions
     /// <summary>Connect override (tests); null → IMAP/POP3 servers built from the account (M365 resolved here).</summary>
     public MailConnector? Connector { get; init; }
 
-    /// <summary>Microsoft sign-in (null → MSAL device front door). Tests inject a fake.</summary>
+    /// <summary>Microsoft sign-in (null → the MSAL device code flow). Tests inject a fake.</summary>
     public IM365Auth? M365Auth { get; init; }
 
     /// <summary>The Outlook installation (null → detect the real one). Tests inject one that answers nothing.</summary>
@@ -71,7 +71,7 @@ public sealed class ApiOptions
     /// <summary>Google sign-in (null → the installed-app OAuth flow). Tests inject a scriptable one.</summary>
     public IGoogleAuth? GoogleAuth { get; init; }
 
-    /// <summary>Microsoft sign-in for OneDrive (null → the MSAL device front door). Tests inject one.</summary>
+    /// <summary>Microsoft sign-in for OneDrive (null → the MSAL device code flow). Tests inject one.</summary>
     public IOneDriveAuth? OneDriveAuth { get; init; }
 
     /// <summary>Opens a backup destination from its settings (null → the real providers). Tests substitute one.</summary>
