@@ -8,7 +8,7 @@ using Microsoft.Identity.Client;
 namespace Lookback.Api;
 
 /// <summary>
-/// A completed OAuth sign-in, waiting to be saved as a profile, keyed by a one-use <c>flowId</c>.
+/// A completed OAuth sign-in, waiting to be saved with a backup target, keyed by a one-use <c>flowId</c>.
 /// </summary>
 internal sealed record OAuthGrant(string FlowId, string Label, string Blob, string ClientId);
 
