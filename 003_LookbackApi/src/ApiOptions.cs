@@ -83,10 +83,10 @@ public sealed class ApiOptions
     /// <summary>The Outlook import clock — only for tests (null → DateTimeOffset.Now).</summary>
     public Func<DateTimeOffset>? Clock { get; init; }
 
-    /// <summary>Runs one pass of the scheduled refresh (a second, unattended copy of the app). Null → no auto refresh.</summary>
+    /// <summary>The OS scheduled task that starts a second, unattended copy of the app (--run-due). Null → no task.</summary>
     public IScheduledTaskService? ScheduledTasks { get; init; }
 
-    /// <summary>The executable the scheduled task runs (null → a task is never installed).</summary>
+    /// <summary>The executable the scheduled task runs (null → the running process).</summary>
     public string? BackgroundTaskExe { get; init; }
 
     /// <summary>The data folder the scheduled task is pinned to (default: <see cref="DataDir"/>).</summary>

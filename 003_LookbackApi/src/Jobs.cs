@@ -132,7 +132,7 @@ public sealed class Job
 
     /// <summary>Parks the background task for as long as the job stays paused, and returns as soon as
     /// it is resumed or cancelled. Call at a point where doing nothing for an unbounded time is
-    /// acceptable — between folders — not in the middle of transferring a message.</summary>
+    /// acceptable — between blocks — not in the middle of transferring a message.</summary>
     internal async Task WaitWhilePausedAsync(CancellationToken ct)
     {
         Task? wait;
