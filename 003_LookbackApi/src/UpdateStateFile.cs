@@ -16,11 +16,11 @@ namespace Lookback.Api;
 /// </summary>
 internal sealed class UpdateStateFile
 {
+    private readonly string _path;
     /// <summary>
     /// Every access to the file goes through this lock, so the setter's read, change and write form
     /// one step against other setters.
     /// </summary>
-    private readonly string _path;
     private readonly object _gate = new();
 
     public UpdateStateFile(string path) => _path = path;
